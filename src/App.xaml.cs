@@ -83,7 +83,7 @@ public partial class App : System.Windows.Application
             string dir = e.Args[sp + 1];
             Directory.CreateDirectory(dir);
             await SetupWindow.SnapshotAsync(SetupWindow.Mode.Install,   Path.Combine(dir, "setup-1-install.png"));
-            await SetupWindow.SnapshotAsync(SetupWindow.Mode.Install,   Path.Combine(dir, "setup-2-fertig.png"), showDone: true);
+            await SetupWindow.SnapshotAsync(SetupWindow.Mode.Install,   Path.Combine(dir, "setup-2-fertig.png"), done: true);
             await SetupWindow.SnapshotAsync(SetupWindow.Mode.Uninstall, Path.Combine(dir, "setup-3-deinstall.png"));
             Shutdown();
             return;
@@ -251,7 +251,7 @@ public partial class App : System.Windows.Application
             {   // stille Deinstallation ohne Fenster
                 // Quiet uninstall runs with no UI and shuts down right away without the
                 // single-instance mutex.
-                Installer.Uninstall(fullReset: false, keepData: false);
+                Installer.Uninstall(revertChanges: false, removeData: true);
                 Shutdown();
             }
             else

@@ -157,7 +157,7 @@ public partial class SetupWindow : Window
 		// time.
 		bool o1 = Opt1.IsChecked == true, o2 = Opt2.IsChecked == true;
 
-		var step = new Progress<string>(s => StepText.Text = Loc.T(s));
+		IProgress<string> step = new Progress<string>(s => StepText.Text = Loc.T(s));
 		try
 		{
 			if (_mode == Mode.Install)

@@ -112,7 +112,7 @@ static class SelfTest
             // The junction in the clean target points to "outside". Scan and Clean must not follow
             // it, so the file behind it counts nowhere and stays.
             var mk = Admin.Run("cmd.exe", $"/c mklink /J \"{link}\" \"{outside}\"");
-            Check("Junction angelegt", mk.Code == 0 && Directory.Exists(link));
+            Check("Junction angelegt", mk.ExitCode == 0 && Directory.Exists(link));
 
             var cat = new CleanCategory
             {
@@ -368,7 +368,7 @@ static class SelfTest
             if (NvidiaSettings.IsSupported && Admin.IsElevated)
             {
                 var got = NvidiaProfiles.TestRoundtrip();
-                Check("NVIDIA-Spielprofil anlegen/schreiben/lesen: " + got, got == $"Nyra - SelfTest|77|Own|True");
+                Check("NVIDIA-Spielprofil anlegen/schreiben/lesen: " + got, got == $"Nyra - SelfTest|77|Current|True");
                 Check("NVIDIA-Wegwerf-Profil wieder gelöscht", NvidiaProfiles.TestProfileGone());
                 Check("NVIDIA-Profil für cs2.exe: " + (NvidiaProfiles.ProfileNameFor("cs2.exe") ?? "keins"), true);
 

@@ -515,7 +515,7 @@ namespace PcOptimizer.Pages
             {
                 // The search goes at most 5 levels below the user profile and returns up to 12
                 // folders. Progress reports the bytes counted so far on the UI thread.
-                var result = await Task.Run(() => StorageService.BiggestFolders(root, depth: 5, limit: 12, progress));
+                var result = await Task.Run(() => StorageService.BiggestFolders(root, maxDepth: 5, take: 12, progress));
                 Fx_Reset();
                 HogList.ItemsSource = result.Select(f => new HogRow(f.Path, f.Display, Format.Bytes(f.Bytes))).ToList();
                 HogStatus.Text = result.Count == 0 ? "Keine Ordner über 500 MB gefunden." : "Die größten Ordner in deinem Profil:";

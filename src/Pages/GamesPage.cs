@@ -753,6 +753,7 @@ namespace PcOptimizer.Pages
             // Setting Enabled after the row is subscribed and inserted runs the setter. That
             // applies priority if needed and starts the debounced save.
             _rows.Insert(0, row); row.Enabled = true;
+            var fpsSel = FpsGame.SelectedIndex + 1; FpsGame.ItemsSource = _rows.Select(x => x.Name).ToList(); FpsGame.SelectedIndex = fpsSel;
             Fx.ResetStagger();
             ApplyView();
             AppSettings.Current.Save();
@@ -766,7 +767,9 @@ namespace PcOptimizer.Pages
             // profile is removed.
             if (r.Enabled) r.Enabled = false;   // gibt das Spiel sauber frei
             AppSettings.Current.Profiles.Remove(r.P);
+            var fpsKeep = FpsRow == r ? null : FpsRow;
             _rows.Remove(r);
+            FpsGame.ItemsSource = _rows.Select(x => x.Name).ToList(); FpsGame.SelectedIndex = fpsKeep != null ? _rows.IndexOf(fpsKeep) : 0;
             ApplyView();
             AppSettings.Current.Save();
             UpdateCounter();

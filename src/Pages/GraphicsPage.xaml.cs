@@ -67,7 +67,7 @@ public partial class GraphicsPage : UserControl
             try
             {
                 // Abweichung: ein selbst gesetzter, nicht vordefinierter Wert im eigenen Profil
-                bool custom = v.Location == NvSource.Application && !v.IsPredefined && v.Value is not null;
+                bool custom = v.Location == NvLocation.Current && !v.IsPredefined && v.Value is not null;
                 var current = v.Value ?? driverDefault;
 
                 string defLabel = global

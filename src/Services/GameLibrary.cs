@@ -165,7 +165,7 @@ public static partial class GameLibrary
             (RegistryHive.CurrentUser,  @"Software\Microsoft\Windows\CurrentVersion\Uninstall")
         })
         {
-            using var key = Reg.Open(hive, path, write: false);
+            using var key = Reg.Open(hive, path, writable: false);
             if (key == null) continue;
             foreach (var sub in key.GetSubKeyNames())
             {

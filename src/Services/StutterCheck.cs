@@ -242,7 +242,7 @@ public static class StutterCheck
         // Zwei CPU-Zeit-Proben im Abstand → Last in Prozent des gesamten Systems.
         var games = AppSettings.Current.Profiles.Select(p => Path.GetFileNameWithoutExtension(p.Exe)).ToHashSet(StringComparer.OrdinalIgnoreCase);
         using var mon = new SystemMonitor();
-        var before = mon.ProcessSnapshot().ToDictionary(p => p.pid, p => (p.name, p.cpu, p.ws));
+        var before = mon.ProcessSnapshot().ToDictionary(p => p.Pid, p => (p.Name, p.Cpu, p.Memory));
         var t0 = DateTime.UtcNow;
         Thread.Sleep(1500);
         var after = mon.ProcessSnapshot();
@@ -251,8 +251,8 @@ public static class StutterCheck
         double ms = (DateTime.UtcNow - t0).TotalMilliseconds * Environment.ProcessorCount;
         // Only PIDs present in both snapshots are measured, so processes started during the wait
         // are missed. Games with a profile and the IgnoreLoad processes are excluded.
-        var top = after.Where(p => before.ContainsKey(p.pid) && !IgnoreLoad.Contains(p.name) && !games.Contains(p.name))
-            .Select(p => (p.name, pct: (p.cpu - before[p.pid].cpu).TotalMilliseconds / ms * 100))
+        var top = after.Where(p => before.ContainsKey(p.Pid) && !IgnoreLoad.Contains(p.Name) && !games.Contains(p.Name))
+            .Select(p => (name: p.Name, pct: (p.Cpu - before[p.Pid].Cpu).TotalMilliseconds / ms * 100))
             .GroupBy(p => p.name, StringComparer.OrdinalIgnoreCase)
             .Select(g => (name: g.Key, pct: g.Sum(x => x.pct)))
             .Where(p => p.pct >= 4)

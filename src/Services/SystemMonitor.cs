@@ -247,7 +247,7 @@ public sealed class SystemMonitor : IDisposable
     private nint _spiBuf;
     private int _spiLen;
 
-    internal List<(int pid, string name, TimeSpan t, long ram)> ProcessSnapshot()
+    internal List<(int Pid, string Name, TimeSpan Cpu, long Memory)> ProcessSnapshot()
     {
         var result = new List<(int pid, string name, TimeSpan t, long ram)>(320);
         // The buffer is reused across calls and grown only when the query reports it too small; it

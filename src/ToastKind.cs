@@ -1,0 +1,3 @@
+namespace PcOptimizer;
+
+public enum ToastKind { Info, Success, Warning, Error }
