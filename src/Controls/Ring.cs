@@ -29,8 +29,9 @@ public class Ring : FrameworkElement
         double r = (Math.Min(ActualWidth, ActualHeight) - Thickness) / 2;
         if (r <= 0) return;
         var c = new Point(ActualWidth / 2, ActualHeight / 2);
-        var track = new Pen(TryFindResource("Faint") as Brush ?? Brushes.Gray, Thickness) { Opacity = 0.35 };
-        dc.DrawEllipse(null, track, c, r, r);
+        dc.PushOpacity(0.35);
+        dc.DrawEllipse(null, new Pen(TryFindResource("Faint") as Brush ?? Brushes.Gray, Thickness), c, r, r);
+        dc.Pop();
 
         double v = Math.Clamp(Value, 0, 100);
         if (v <= 0) return;
