@@ -170,20 +170,21 @@ public partial class MainWindow : Window
 	{
 		// X, Y and rotation use unrelated periods (Y 1.3 × X as in the setup), so the glows trace a
 		// loop that never repeats within seconds.
-		void Add(string target, DependencyProperty p, double to, double sec)
+		void Add(DependencyObject target, DependencyProperty p, double to, double sec)
 		{
 			var a = new DoubleAnimation(0, to, TimeSpan.FromSeconds(sec))
 			{
 				AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever,
 				EasingFunction = new SineEase { EasingMode = EasingMode.EaseInOut },
 			};
-			Storyboard.SetTargetName(a, target);
+			// Direct targets: no name lookup in the window's namescope.
+			Storyboard.SetTarget(a, target);
 			Storyboard.SetTargetProperty(a, new PropertyPath(p));
 			_ambient.Children.Add(a);
 		}
-		Add(nameof(AmbientT), TranslateTransform.XProperty, 120, 9);
-		Add(nameof(AmbientT), TranslateTransform.YProperty, 80, 11.7);
-		Add(nameof(AmbientR), RotateTransform.AngleProperty, 14, 17);
+		Add(AmbientT, TranslateTransform.XProperty, 120, 9);
+		Add(AmbientT, TranslateTransform.YProperty, 80, 11.7);
+		Add(AmbientR, RotateTransform.AngleProperty, 14, 17);
 		// Capped at 30 fps: this loop runs forever in the background.
 		Timeline.SetDesiredFrameRate(_ambient, 30);
 		_ambient.Begin(this, true);
@@ -368,7 +369,7 @@ public partial class MainWindow : Window
 					await Shot("ruckel-check", 10000);
 					Overlays.Children.Clear();
 					break;
-				case GraphicsPage g: g.ShowGlobalTab(); await Shot("grafik-global"); break;
+				case GraphicsPage g when NvidiaSettings.IsSupported: g.ShowGlobalTab(); await Shot("grafik-global"); break;
 				case TweaksPage t:
 					for (int i = 0; i < t.TabNames.Count; i++) { t.SelectTab(i); await Shot("tweaks-" + (i + 1), 1500); }
 					break;

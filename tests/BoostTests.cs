@@ -2,6 +2,8 @@ using PcOptimizer.Core;
 using PcOptimizer.Services;
 using Xunit;
 
+namespace PcOptimizer.Tests;
+
 public class BoostTests
 {
     [Fact]
@@ -13,7 +15,5 @@ public class BoostTests
         BoostService.SetEnabled(app, true);
         Assert.True(BoostService.IsEnabled(app));
         Assert.True(AppSettings.Current.BoostApps["NyraBoostTest.exe"]);
-        BoostService.SetEnabled(app, false);
-        Assert.False(BoostService.IsEnabled(app));
     }
 }

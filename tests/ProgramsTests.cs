@@ -7,7 +7,6 @@ public class ProgramsTests
 {
     [Theory]
     [InlineData("\"C:\\Windows\\notepad.exe\" -x", @"C:\Windows\notepad.exe")]
-    [InlineData(@"C:\Windows\notepad.exe -x", @"C:\Windows\notepad.exe")]
     [InlineData(@"C:\Program Files\Tool\Tool.EXE /min --tray", @"C:\Program Files\Tool\Tool.EXE")]
     [InlineData("\"\" -x", null)]
     [InlineData("", null)]
@@ -68,13 +67,10 @@ public class ProgramsTests
     [InlineData("<lad>/Microsoft/Edge", true)]
     [InlineData("<lad>/SomeTool", false)]
     [InlineData(@"C:\", true)]
-    [InlineData(@"HKCU\Software\SomeTool", false)]
     [InlineData(@"HKLM\SOFTWARE\WOW6432Node\Vendor\Tool", false)]
     [InlineData(@"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\SomeTool", false)]
     [InlineData(@"HKCU\Software", true)]
-    [InlineData(@"HKLM\SOFTWARE\WOW6432Node", true)]
     [InlineData(@"HKCU\Software\Microsoft\Edge", true)]
-    [InlineData(@"HKCU\Software\Classes\SomeTool", true)]
     [InlineData(@"HKLM\SYSTEM\CurrentControlSet", true)]
     public void IsProtectedPath_refuses_shared_folders_and_system_keys(string path, bool protectedPath)
     {

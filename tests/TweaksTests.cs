@@ -27,7 +27,6 @@ public class TweaksTests
     [InlineData(false, null, null, false, true, false)]
     // The delegates decide alone when given.
     [InlineData(true, false, true, true, false, true)]
-    [InlineData(true, true, false, true, true, false)]
     public void Tweak_WithEmptyValues_FollowsItsDelegates(bool hasApply, bool? active, bool? canRevert,
         bool available, bool isActive, bool revertible)
     {

@@ -30,6 +30,7 @@ public class AnimatedNumber : TextBlock
     {
         double from = Value;
         Value = value;
+        if (from == value) Render(value);   // no change, no callback: the first 0 must still show
         BeginAnimation(ValueProperty, new DoubleAnimation(from, value, TimeSpan.FromMilliseconds(700))
         { EasingFunction = Fx.EaseOut, FillBehavior = FillBehavior.Stop });
     }

@@ -15,7 +15,7 @@ public sealed class GameWatcher
     // Guards ticks against Stop: a tick and Stop never overlap, so a boost is undone exactly once.
     readonly object _lock = new();
     System.Threading.Timer? _timer;
-    bool _vibrance, _timerRes;
+    bool _vibrance;
     // The scheme active before the boost, kept only in memory: BackupStore.PowerPlan belongs to
     // the powerplan tweak and must not be overwritten by a temporary switch.
     string? _prevScheme;
@@ -75,7 +75,7 @@ public sealed class GameWatcher
         if (p.UltimatePower) Try(() => { var prev = TweakService.ActiveScheme(); TweakService.ActivateUltimate(); _prevScheme = prev; });
         if (p.PurgeStandby && Admin.IsElevated) Try(() => TweakService.PurgeStandby());
         if (p.CloseApps) Try(CloseApps);
-        if (p.TimerBoost) Try(() => { TimerResolution.Request(); _timerRes = true; });
+        if (p.TimerBoost) Try(TimerResolution.Request);
         // The page updates LastPlayed only while it is loaded; in tray mode only this does.
         Try(() => { p.LastPlayed = DateTime.Now; AppSettings.Current.Save(); });
         Active = p;
@@ -90,8 +90,9 @@ public sealed class GameWatcher
         // Back to the desktop value; null means the neutral 50.
         if (_vibrance) Try(() => Vibrance.SetPercent(AppSettings.Current.DesktopVibrance ?? 50));
         if (_prevScheme is { } prev) Try(() => TweakService.SetScheme(prev));
-        if (_timerRes) Try(TimerResolution.Release);
-        _vibrance = _timerRes = false;
+        // Release is a no-op unless Request ran (TimerResolution keeps that state itself).
+        Try(TimerResolution.Release);
+        _vibrance = false;
         _prevScheme = null;
         Active = null;
         if (notify && AppSettings.Current.BoostNotifications)

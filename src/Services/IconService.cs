@@ -20,19 +20,10 @@ public static class IconService
         {
             var file = Environment.ExpandEnvironmentVariables(path.Trim().Trim('"'));
             if (!File.Exists(file)) return null;
-            var index = 0;
-            if (file.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase))
-            {
-                // The shortcut's own icon location wins, else its target's icon.
-                var (target, _, icon) = StartupService.ReadShortcut(file);
-                var comma = icon.LastIndexOf(',');
-                var iconFile = Environment.ExpandEnvironmentVariables(comma > 0 ? icon[..comma] : icon);
-                if (iconFile.Length > 0 && File.Exists(iconFile))
-                    (file, index) = (iconFile, comma > 0 && int.TryParse(icon[(comma + 1)..], out var i) ? i : 0);
-                else if (File.Exists(target)) file = target;
-            }
+            // A shortcut shows its target's icon; without a target file, the shell's icon for the link (below).
+            if (file.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase) && StartupService.ReadShortcut(file).Target is var t && File.Exists(t)) file = t;
             var h = new IntPtr[1];
-            var n = PrivateExtractIcons(file, index, size, size, h, null, 1, 0);
+            var n = PrivateExtractIcons(file, 0, size, size, h, null, 1, 0);
             if (n == 0 || n == uint.MaxValue || h[0] == IntPtr.Zero)
             {
                 // No embedded icon (documents, .ico-less files): the shell's icon for the file.

@@ -22,7 +22,6 @@ public static class ServiceManager
         ["WerSvc"] = new(StartMode.Manuell, "Fehlerberichte an Microsoft – startet bei Bedarf von selbst."),
         ["PcaSvc"] = new(StartMode.Manuell, "Programmkompatibilitäts-Assistent – nur für sehr alte Programme nützlich."),
         ["TabletInputService"] = new(StartMode.Manuell, "Bildschirmtastatur und Stifteingabe – ohne Touchscreen nicht nötig."),
-        ["Spooler"] = new(StartMode.Manuell, "Druckwarteschlange – ohne Drucker unnötig; auf Manuell startet sie, wenn gedruckt wird."),
         ["XblAuthManager"] = new(StartMode.Manuell, "Xbox-Anmeldung – für Game-Pass-Spiele nötig, auf Manuell startet er nur bei Bedarf."),
         ["XblGameSave"] = new(StartMode.Manuell, "Xbox-Spielstände in der Cloud – für Game-Pass-Spiele nötig, auf Manuell startet er nur bei Bedarf."),
         ["XboxNetApiSvc"] = new(StartMode.Manuell, "Xbox-Live-Netzwerk – für Game-Pass-Spiele nötig, auf Manuell startet er nur bei Bedarf."),

@@ -72,7 +72,7 @@ public static class StartupService
             if (f.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase))
                 try
                 {
-                    var (target, args, _) = ReadShortcut(f);
+                    var (target, args) = ReadShortcut(f);
                     if (target.Length > 0) { exe = target; cmd = ("\"" + target + "\" " + args).Trim(); }
                 }
                 catch (Exception ex) { App.Log(ex); }
@@ -141,12 +141,12 @@ public static class StartupService
         return m.Success ? (m.Groups[1].Value, m.Groups[2].Value.Trim()) : null;
     }
 
-    /// <summary>Target, arguments and icon location of a .lnk file.</summary>
-    internal static (string Target, string Args, string Icon) ReadShortcut(string lnk)
+    /// <summary>Target and arguments of a .lnk file.</summary>
+    internal static (string Target, string Args) ReadShortcut(string lnk)
     {
         // Late-bound WScript.Shell, as Installer.CreateShortcut writes them; here it only reads.
         dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")!)!;
         var sc = shell.CreateShortcut(lnk);
-        return ((string)sc.TargetPath ?? "", (string)sc.Arguments ?? "", (string)sc.IconLocation ?? "");
+        return ((string)sc.TargetPath ?? "", (string)sc.Arguments ?? "");
     }
 }

@@ -117,9 +117,8 @@ public static class UninstallService
 
     public static Process? RunUninstaller(InstalledApp a)
     {
-        var cmd = a.UninstallString ?? throw new InvalidOperationException("Kein Deinstaller eingetragen.");
         // "MsiExec /I{…}" only opens the repair dialog; /X uninstalls.
-        cmd = Regex.Replace(cmd, @"(?i)^(\S*msiexec(\.exe)?""?\s+)/I\s*\{", "$1/X{");
+        var cmd = Regex.Replace(a.UninstallString ?? "", @"(?i)^(\S*msiexec(\.exe)?""?\s+)/I\s*\{", "$1/X{");
         var (exe, args) = StartupService.SplitCommand(cmd) ?? throw new InvalidOperationException("Kein Deinstaller eingetragen.");
         // Shell-execute so that Windows can show its UAC prompt for the uninstaller.
         return Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = true });
@@ -232,20 +231,16 @@ public static class UninstallService
             // Without a backup file no key is deleted; folders still go.
             if (keys.Count > 0) try { backup = Export(keys, appName, saved); } catch (Exception ex) { App.Log(ex); saved.Clear(); }
             foreach (var l in list)
-            {
-                bool ok;
                 try
                 {
                     // Already gone together with a folder removed before it.
-                    if (l.Kind != LeftoverKind.Registry && !File.Exists(l.Path) && !Directory.Exists(l.Path)) { removed++; continue; }
+                    if (l.Kind != LeftoverKind.Registry && !File.Exists(l.Path) && !Directory.Exists(l.Path)) removed++;
                     // A key is only deleted once it is in the backup file.
-                    ok = !IsProtectedPath(l.Path) && (l.Kind == LeftoverKind.Registry ? saved.Contains(l.Path) && DeleteKey(l.Path) : Recycle(l.Path));
+                    else if (!IsProtectedPath(l.Path) && (l.Kind == LeftoverKind.Registry ? saved.Contains(l.Path) && DeleteKey(l.Path) : Recycle(l.Path)))
+                    { removed++; if (l.Kind != LeftoverKind.Registry) bytes += l.Bytes; }
+                    else failed++;
                 }
-                catch (Exception ex) { App.Log(ex); ok = false; }
-                if (!ok) { failed++; continue; }
-                removed++;
-                if (l.Kind != LeftoverKind.Registry) bytes += l.Bytes;
-            }
+                catch (Exception ex) { App.Log(ex); failed++; }
         }
         catch (Exception ex) { App.Log(ex); }
         return new(removed, failed, bytes, backup);
