@@ -16,6 +16,8 @@ public class EnglishTests
         {
             Assert.Equal("A lot is going to waste", OptimizeService.Grade(10).T());
             Assert.Equal("3 of 7 active", Loc.F("{0} von {1} aktiv", 3, 7));
+            // Spaces belong to the key: parts are concatenated.
+            Assert.Equal(" Takes effect after a restart.", Loc.T(" Wirkt nach einem Neustart."));
             Assert.Equal("Keine Übersetzung vorhanden", Loc.T("Keine Übersetzung vorhanden"));
             Assert.Null(Loc.T(null));
         }
