@@ -36,6 +36,9 @@ public partial class MainWindow : Window
 		Monitor = new SystemMonitor();
 		Monitor.Start();
 		_watcher = new GameWatcher();
+		// The saved desktop saturation first: a game that already runs is boosted after it.
+		if (_dock && !AppSettings.ReadOnly && AppSettings.Current.DesktopVibrance is int v && Vibrance.IsSupported)
+			try { Vibrance.SetPercent(v); } catch (Exception ex) { App.Log(ex); }
 		_watcher.Start();
 		_make = new()
 		{
@@ -51,9 +54,6 @@ public partial class MainWindow : Window
 		if (_dock) Tray.CreateIcon(OpenFromTray, () => { OpenFromTray(); Navigate("programs"); Page<ProgramsPage>("programs").ShowUpdatesTab(); }, ExitApp);
 		if (!_dock || AppSettings.ReadOnly) return;
 
-		var s = AppSettings.Current;
-		if (s.DesktopVibrance is int v && Vibrance.IsSupported)
-			try { Vibrance.SetPercent(v); } catch (Exception ex) { App.Log(ex); }
 		AdminButton.Visibility = Admin.IsElevated ? Visibility.Collapsed : Visibility.Visible;
 		_hourly = new DispatcherTimer { Interval = TimeSpan.FromHours(1) };
 		_hourly.Tick += (_, _) => Hourly();

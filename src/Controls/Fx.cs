@@ -11,14 +11,15 @@ public static class Fx
 
     private static IEasingFunction Freeze(EasingFunctionBase e) { e.Freeze(); return e; }
 
-    // Stagger state: only containers loaded shortly after ResetStagger fade in, so page switches
-    // and scrolling do not replay the animation.
+    // Stagger state: only containers first sized shortly after ResetStagger fade in, so page
+    // switches and scrolling do not replay the animation. SizeChanged, not Loaded: WPF raises it on
+    // every element, Loaded only on those with a handler of their own.
     private static DateTime _armedUntil;
     private static int _next;
     private const int MaxStaggered = 16;
 
-    static Fx() => EventManager.RegisterClassHandler(typeof(FrameworkElement), FrameworkElement.LoadedEvent,
-                                                    new RoutedEventHandler(OnLoaded));
+    static Fx() => EventManager.RegisterClassHandler(typeof(FrameworkElement), FrameworkElement.SizeChangedEvent,
+                                                    new SizeChangedEventHandler(OnFirstSize), true);
 
     /// <summary>Fade in plus a short upward slide; sets its own transform.</summary>
     public static void PlayEnter(FrameworkElement el)
@@ -37,9 +38,10 @@ public static class Fx
         _armedUntil = DateTime.UtcNow.AddMilliseconds(800);
     }
 
-    private static void OnLoaded(object sender, RoutedEventArgs e)
+    private static void OnFirstSize(object sender, SizeChangedEventArgs e)
     {
-        if (DateTime.UtcNow > _armedUntil || _next >= MaxStaggered || sender is not FrameworkElement el
+        // SizeChanged bubbles: only the container's own first size counts.
+        if (e.OriginalSource != sender || e.PreviousSize != default || DateTime.UtcNow > _armedUntil || _next >= MaxStaggered || sender is not FrameworkElement el
             || el is ComboBoxItem || ItemsControl.ItemsControlFromItemContainer(el) is null) return;
         var delay = TimeSpan.FromMilliseconds(35 * _next++);
         // Hidden until its turn, then fades in; Stop hands the opacity back afterwards.

@@ -28,7 +28,7 @@ public static class Loc
 
     /// <summary>
     /// Called once after the language switch. XAML literals never pass through T, so in English a
-    /// class handler translates them when each element loads.
+    /// class handler translates them when layout first sizes each element, before it is drawn.
     /// </summary>
     public static void Install()
     {
@@ -38,13 +38,18 @@ public static class Loc
     }
 
     // Kept apart from T so that T and F never load a WPF type (tests call them without WPF).
+    // SizeChanged is raised on every element (Loaded skips those without a handler of their own);
+    // it bubbles, so only the element itself counts, and only its first size.
     static void HookXaml() =>
-        EventManager.RegisterClassHandler(typeof(FrameworkElement), FrameworkElement.LoadedEvent,
-            new RoutedEventHandler((s, _) => Translate((FrameworkElement)s)));
+        EventManager.RegisterClassHandler(typeof(FrameworkElement), FrameworkElement.SizeChangedEvent,
+            new SizeChangedEventHandler((s, e) =>
+            {
+                if (e.OriginalSource == s && e.PreviousSize == default) Translate((FrameworkElement)s);
+            }), true);
 
     static void Translate(FrameworkElement el)
     {
-        // Only plain local values: writing over a binding would cut it.
+        // Only plain values, set on the element or by the template that made it: writing over a binding would cut it.
         Swap(el, el is TextBlock ? TextBlock.TextProperty : null);
         if (el is ContentControl) Swap(el, ContentControl.ContentProperty);
         if (el is HeaderedContentControl) Swap(el, HeaderedContentControl.HeaderProperty);
@@ -55,7 +60,10 @@ public static class Loc
 
     static void Swap(DependencyObject d, DependencyProperty? p)
     {
-        if (p == null || d.ReadLocalValue(p) is not string s) return;
+        if (p == null) return;
+        var source = DependencyPropertyHelper.GetValueSource(d, p);
+        if (source.IsExpression || source.BaseValueSource is not (BaseValueSource.Local or BaseValueSource.ParentTemplate)
+            || d.GetValue(p) is not string s) return;
         var t = T(s);
         if (!ReferenceEquals(t, s)) d.SetValue(p, t);
     }

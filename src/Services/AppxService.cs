@@ -48,9 +48,11 @@ public static class AppxService
 
     public static void Remove(BloatApp app)
     {
-        var (code, output) = Admin.RunPs($"Remove-AppxPackage -Package '{app.FullName}' -ErrorAction Stop");
+        // With redirected streams PowerShell writes errors as CLIXML: the script puts Windows' reason
+        // on standard output itself (e.g. a system app that cannot be removed).
+        var (code, output) = Admin.RunPs(
+            $"try {{ Remove-AppxPackage -Package '{app.FullName}' -ErrorAction Stop }} catch {{ $_.Exception.Message; exit 1 }}");
         if (code == 0) return;
-        // PowerShell's first error line says why (e.g. a system app that cannot be removed).
         var first = output.Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
         throw new InvalidOperationException(first ?? "Die App ließ sich nicht entfernen.");
     }

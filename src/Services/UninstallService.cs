@@ -60,6 +60,10 @@ public static class UninstallService
         Dir(Environment.SpecialFolder.MyDocuments), Profile,
     }.Where(r => r.Length > 0).Select(r => r.TrimEnd('\\', '/')).ToArray();
 
+    /// <summary>Both Start menus lie under "Microsoft\Windows": only what is below them meets the vendor rule.</summary>
+    static readonly string[] StartMenus = new[] { Dir(Environment.SpecialFolder.Programs), Dir(Environment.SpecialFolder.CommonPrograms) }
+        .Where(r => r.Length > 0).Select(r => r.TrimEnd('\\', '/')).ToArray();
+
     public static List<InstalledApp> Load()
     {
         var list = new List<InstalledApp>();
@@ -161,7 +165,7 @@ public static class UninstallService
                 // Only sure when the folder carries the program's name; some entries point at shared folders.
                 var key = CoverService.Normalize(shortName);
                 var dirName = CoverService.Normalize(Path.GetFileName(loc));
-                Folder(loc, key.Length > 1 && dirName.Length > 1 && (dirName.Contains(key) || key.Contains(dirName)), "Installationsordner des Programms");
+                Folder(loc, key.Length > 1 && dirName.Length > 1 && dirName.Contains(key), "Installationsordner des Programms");
             }
 
             var lad = Dir(Environment.SpecialFolder.LocalApplicationData);
@@ -176,10 +180,9 @@ public static class UninstallService
             }
 
             // Shortcuts in the Start menu and on the desktops.
-            string[] menus = [Dir(Environment.SpecialFolder.Programs), Dir(Environment.SpecialFolder.CommonPrograms)];
             string[] desks = [Dir(Environment.SpecialFolder.DesktopDirectory), Dir(Environment.SpecialFolder.CommonDesktopDirectory)];
             var opts = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, MaxRecursionDepth = 2 };
-            foreach (var m in menus.Where(r => r.Length > 0 && Directory.Exists(r)))
+            foreach (var m in StartMenus.Where(Directory.Exists))
             {
                 foreach (var d in Directory.EnumerateDirectories(m, "*", opts))
                     if (Matches(Path.GetFileName(d), name, shortName) is { } exact) Folder(d, exact, "Startmenü-Ordner des Programms");
@@ -331,7 +334,9 @@ public static class UninstallService
                 || parts.Skip(first).Any(s => Vendor(s) || s.Equals("Classes", StringComparison.OrdinalIgnoreCase) || s.Equals("Policies", StringComparison.OrdinalIgnoreCase));
         }
         // Drive roots, other hives, and Microsoft/Windows folders (the Windows folder among them).
-        if (p.Length <= 2 || p.StartsWith("HK", StringComparison.OrdinalIgnoreCase) || parts.Any(Vendor)) return true;
+        var menu = StartMenus.FirstOrDefault(m => IsUnder(p, m));
+        var own = menu == null ? parts : p[(menu.Length + 1)..].Split('\\', '/');
+        if (p.Length <= 2 || p.StartsWith("HK", StringComparison.OrdinalIgnoreCase) || own.Any(Vendor)) return true;
         // A shared folder itself or anything above one (drive, C:\Users, the profile).
         return Roots.Any(r => r.Equals(p, StringComparison.OrdinalIgnoreCase) || IsUnder(r, p));
     }
