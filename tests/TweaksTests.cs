@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Reflection;
+using PcOptimizer.Core;
 using PcOptimizer.Services;
 using Xunit;
 
@@ -34,6 +36,16 @@ public class TweaksTests
         Assert.Equal(available, t.IsAvailable);
         Assert.Equal(isActive, t.IsActive);
         Assert.Equal(revertible, t.CanRevert);
+    }
+
+    [Fact]
+    public void Run_EndsAChildThatOutlivesTheTimeout()
+    {
+        // The tweaks' commands run through Admin.Run, which waits 120 s at most.
+        var watch = Stopwatch.StartNew();
+        var (code, output) = Admin.Run("sleep", "300");
+        Assert.Equal((-1, ""), (code, output));
+        Assert.InRange(watch.Elapsed.TotalSeconds, 110, 150);
     }
 
     [Fact]

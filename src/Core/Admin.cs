@@ -60,8 +60,10 @@ internal static class Admin
         var readOut = p.StandardOutput.ReadToEndAsync();
         var readErr = p.StandardError.ReadToEndAsync();
         // DISM kann viele Minuten laufen – alle anderen Aufrufe warten höchstens 120 s.
-        p.WaitForExit(file.Equals("dism.exe", StringComparison.OrdinalIgnoreCase) ? 1_800_000 : 120_000);
+        bool exited = p.WaitForExit(file.Equals("dism.exe", StringComparison.OrdinalIgnoreCase) ? 1_800_000 : 120_000);
+        // Nach Ablauf wird der Prozessbaum beendet, sonst warten die Pipes weiter auf ihn.
+        if (!exited) p.Kill(entireProcessTree: true);
         // The output is stdout followed by stderr, not interleaved in the order it was written.
-        return (p.HasExited ? p.ExitCode : -1, readOut.Result + readErr.Result);
+        return (exited ? p.ExitCode : -1, readOut.Result + readErr.Result);
     }
 }

@@ -778,10 +778,9 @@ namespace PcOptimizer.Pages
         /// <summary>Vom Dashboard-Link: erstes Profil einschalten und zu den Profilen scrollen.</summary>
         public void ScrollToProfiles()
         {
-            // Writes to the profile directly instead of through the row. No SettingsChanged fires,
-            // so no save is started here and the counter stays as it was.
+            // Goes through the row like a click, so SettingsChanged saves and updates the counter.
             if (_rows.Count > 0 && !_rows[0].P.Enabled)
-            { _rows[0].P.Enabled = true; _rows[0].P.Vibrance = 75; Fx.ResetStagger(); ApplyView(); }
+            { _rows[0].Vibrance = 75; _rows[0].Enabled = true; Fx.ResetStagger(); ApplyView(); }
             // A fixed offset that scrolls down to the profile section.
             Scroller.ScrollToVerticalOffset(700);
         }

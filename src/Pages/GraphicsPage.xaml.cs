@@ -432,10 +432,13 @@ public partial class GraphicsPage : UserControl
 
     private async Task ApplyAsync(SettingRow row, Opt opt, bool global)
     {
-        if (AppSettings.ReadOnly) return;     // schreibgeschützt: nichts in den Treiber schreiben
+        // A refused change reloads, so the drop-down shows the driver's value again.
+        async Task Reload() { if (global) await LoadGlobalAsync(); else if (_current is { } c) await LoadGameAsync(c); }
+        if (AppSettings.ReadOnly) { await Reload(); return; }     // schreibgeschützt: nichts in den Treiber schreiben
         if (!Admin.IsElevated)
         {
             MainWindow.ShowToast(Loc.T("NVIDIA-Einstellungen brauchen Admin-Rechte."), ToastKind.Error);
+            await Reload();
             return;
         }
         var g = _current;

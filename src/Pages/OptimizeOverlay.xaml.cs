@@ -87,8 +87,16 @@ public partial class OptimizeOverlay : UserControl
         if (RestorePoint.IsChecked == true)
         {
             Sub.Text = Loc.T("Erstelle Wiederherstellungspunkt …");
-            // If the restore point fails, the error is only logged and the fixes still run.
-            try { await Task.Run(TweakService.CreateRestorePoint); } catch (Exception ex) { App.Log(ex); }
+            // If the restore point fails, nothing is changed: the error is shown and the user can
+            // run again, with or without the restore point.
+            try { await Task.Run(TweakService.CreateRestorePoint); }
+            catch (Exception ex)
+            {
+                App.Log(ex);
+                Sub.Text = Loc.T(ex.Message);
+                _running = false; RunButton.IsEnabled = true; CancelButton.IsEnabled = true;
+                return;
+            }
         }
 
         int ok = 0, failed = 0;

@@ -97,8 +97,8 @@ public partial class ProgramsPage
         Loading.Visibility = Visibility.Collapsed;
         Apply();
         // Icons load one after another once the list is already shown, so the rows appear at once
-        // and fill in their icons later.
-        foreach (var r in _all) await r.LoadIconAsync();
+        // and fill in their icons later. A copy is walked, because an uninstall can remove a row meanwhile.
+        foreach (var r in _all.ToList()) await r.LoadIconAsync();
     }
 
     void Apply()
@@ -227,7 +227,7 @@ public partial class ProgramsPage
         UpdatesInfo.Visibility = _updates.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         // The text is always set, but it is visible only when the list is empty.
         UpdatesInfo.Text = Loc.T("Alles aktuell – keine Updates verfügbar.");
-        UpdateAllButton.IsEnabled = _updates.Count > 0;
+        UpdateAllButton.IsEnabled = _updates.Any(u => !u.Unknown);
         RecheckButton.IsEnabled = true;
     }
 
@@ -272,7 +272,7 @@ public partial class ProgramsPage
         }
         _updating = false;
         // Failed rows are not marked done, so "update all" stays enabled for them.
-        UpdateAllButton.IsEnabled = _updates?.Any(u => !u.Done) == true;
+        UpdateAllButton.IsEnabled = _updates?.Any(u => !u.Done && !u.Unknown) == true;
         RecheckButton.IsEnabled = true;
         MainWindow.ShowToast(failed == 0
             ? Loc.F("{0} Programme aktualisiert.", ok)

@@ -49,9 +49,8 @@ public partial class StutterOverlay : UserControl
         catch (Exception ex)
         {
             App.Log(ex);
-            // A failed check gives empty results with all counts at zero instead of an error in
-            // the dialog.
-            findings = [];
+            // A failed check shows its error as a problem, never as a clean result.
+            findings = [new() { Level = FindingLevel.Bad, Title = "Analyse fehlgeschlagen", Detail = ex.Message }];
         }
 
         BadCount.Text  = Loc.F("{0} Probleme",   findings.Count(f => f.Level == FindingLevel.Bad));

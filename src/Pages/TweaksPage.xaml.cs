@@ -271,11 +271,16 @@ public partial class TweaksPage : UserControl
     private async Task LoadApps()
     {
         AppsCounter.Text = "…";
-        var found = await Task.Run(AppxService.Load);
-        _apps = found.Select(a => new AppRow { App = a }).ToList();
-        AppList.ItemsSource = _apps;
-        AppsCounter.Text = Loc.F("{0} gefunden", _apps.Count);
-        if (_apps.Count == 0) AppsHint.Text = Loc.T("Keine der bekannten vorinstallierten Apps gefunden – schon aufgeräumt.");
+        try
+        {
+            var found = await Task.Run(AppxService.Load);
+            _apps = found.Select(a => new AppRow { App = a }).ToList();
+            AppList.ItemsSource = _apps;
+            AppsCounter.Text = Loc.F("{0} gefunden", _apps.Count);
+            if (_apps.Count == 0) AppsHint.Text = Loc.T("Keine der bekannten vorinstallierten Apps gefunden – schon aufgeräumt.");
+        }
+        // _apps stays null, so the next visit to the tab tries again.
+        catch (Exception ex) { AppsCounter.Text = ""; MainWindow.ShowToast(ex.Message, ToastKind.Error); }
     }
 
     private async void RemoveApp_Click(object sender, RoutedEventArgs e)

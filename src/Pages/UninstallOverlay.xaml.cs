@@ -192,7 +192,8 @@ public partial class UninstallOverlay : UserControl
             // Both this path and the manual button can reach Scan; Scan stops the timer first, and
             // the delay leaves the uninstaller time to finish deleting.
             await Task.Delay(1500);   // ein Moment, falls der Uninstaller noch aufräumt
-            await Scan();
+            // Meanwhile the button may have scanned already, or the dialog closed.
+            if (_stage == Stage.Running && IsLoaded) await Scan();
         }
         else if (_proc is { HasExited: true })
         {

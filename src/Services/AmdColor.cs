@@ -58,8 +58,11 @@ internal static class AmdColor
 				return false;
 			}
 
-			// Error is left unchanged on this failure, so it may still hold an earlier message.
-			if (ADL2_Adapter_NumberOfAdapters_Get(_ctx, out var n) != ADL_OK) return false;
+			if (ADL2_Adapter_NumberOfAdapters_Get(_ctx, out var n) != ADL_OK)
+			{
+				Error = "AMD-Treiber konnte nicht initialisiert werden.";
+				return false;
+			}
 
 			// Adapter und Displays einzeln durchgehen statt blind raten – nur Kombinationen,
 			// die einen Saettigungsbereich melden, werden uebernommen:

@@ -154,7 +154,8 @@ public static class CoverService
             if (prefixed.Id != 0) return prefixed.Id;
             // No fuzzy fallback: a wrong appid is worse than none.
         }
-        catch { }
+        // Offline, timeout or an HTTP error is no miss: it is thrown, so no -1 is stored and the next visit searches again.
+        catch (Exception ex) when (ex is not HttpRequestException and not TaskCanceledException) { }
         return null;
     }
 

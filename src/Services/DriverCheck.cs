@@ -124,7 +124,7 @@ public static partial class DriverCheck
         var version = di.GetProperty("Version").GetString();
 
         // "Wed, Jan 28, 2026"
-        DateTime? date = DateTime.TryParseExact(di.GetProperty("ReleaseDateTime").GetString(), "ddd MMM d, yyyy",
+        DateTime? date = DateTime.TryParseExact(di.GetProperty("ReleaseDateTime").GetString(), "ddd, MMM d, yyyy",
             System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d) ? d : null;
 
         var url = di.TryGetProperty("DetailsURL", out var u) ? u.GetString() : null;

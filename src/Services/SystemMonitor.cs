@@ -135,7 +135,8 @@ public sealed class SystemMonitor : IDisposable
                 // Counters whose instance disappeared are disposed under the same lock the sampler
                 // copies from.
                 foreach (var k in _gpuCounters.Keys.Where(k => !names.Contains(k)).ToList()) { _gpuCounters[k].Dispose(); _gpuCounters.Remove(k); }
-                foreach (var (n, c) in added) _gpuCounters[n] = c;
+                // After Dispose no counter is kept.
+                foreach (var (n, c) in added) if (_cts.IsCancellationRequested) c.Dispose(); else _gpuCounters[n] = c;
             }
         }
         catch { }
@@ -148,19 +149,21 @@ public sealed class SystemMonitor : IDisposable
         {
             var hw = new Computer { IsCpuEnabled = true, IsGpuEnabled = true };
             hw.Open();
-            _hw = hw;
-            foreach (var h in _hw.Hardware)
+            foreach (var h in hw.Hardware)
             {
                 if (h.HardwareType == HardwareType.Cpu) CpuName = h.Name.Trim();
                 else if (h.HardwareType is HardwareType.GpuIntel or HardwareType.GpuAmd or HardwareType.GpuNvidia)
                     if (GpuName == "GPU") GpuName = h.Name.Trim();
             }
-            var gpu = _hw.Hardware.FirstOrDefault(h => h.HardwareType is HardwareType.GpuNvidia or HardwareType.GpuAmd);
+            var gpu = hw.Hardware.FirstOrDefault(h => h.HardwareType is HardwareType.GpuNvidia or HardwareType.GpuAmd);
             if (gpu != null) GpuName = gpu.Name.Trim();
-            var primary = gpu ?? _hw.Hardware.FirstOrDefault(h => h.HardwareType == HardwareType.GpuIntel);
+            var primary = gpu ?? hw.Hardware.FirstOrDefault(h => h.HardwareType == HardwareType.GpuIntel);
             // Marks whether load comes from the library sensor; if so, the performance counters
             // are never started.
             if (primary != null) { primary.Update(); _hasSensorGpuLoad = GpuLoadSensor(primary) != null; }
+            // Published only now, so the sampler neither updates the hardware alongside nor starts
+            // counters before the sensor is known.
+            _hw = hw;
         }
         catch (Exception ex)
         {
@@ -247,6 +250,7 @@ public sealed class SystemMonitor : IDisposable
     private nint _spiBuf;
     private int _spiLen;
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
     internal List<(int Pid, string Name, TimeSpan Cpu, long Memory)> ProcessSnapshot()
     {
         var result = new List<(int pid, string name, TimeSpan t, long ram)>(320);
@@ -302,7 +306,9 @@ public sealed class SystemMonitor : IDisposable
     public void Dispose()
     {
         _cts.Cancel();
-        foreach (var c in _gpuCounters.Values) c.Dispose();
+        lock (_gpuCounters) { foreach (var c in _gpuCounters.Values) c.Dispose(); _gpuCounters.Clear(); }
         try { _hw?.Close(); } catch { }
+        // Under the same lock as ProcessSnapshot, so a running sample never reads a freed buffer.
+        lock (this) { Marshal.FreeHGlobal(_spiBuf); _spiBuf = 0; }
     }
 }
