@@ -114,7 +114,7 @@ public static class CleanupService
                 // reused for the before/after measurement.
                 var c = Categories.First(c => c.Id == "deliveryopt");
                 var before = ScanFiles(c);
-                Core.Admin.RunPs("Delete-DeliveryOptimizationCache -Force");
+                Admin.RunPs("Delete-DeliveryOptimizationCache -Force");
                 var after = ScanFiles(c);
                 // Totals are clamped at zero because the cache can grow while the command runs.
                 // Files that remain afterwards are reported as skipped.
@@ -134,7 +134,7 @@ public static class CleanupService
                 // activity during the run also affects the result, and Math.Max keeps it at zero
                 // or above.
                 var before = new DriveInfo(drive).AvailableFreeSpace;
-                var (code, output) = Core.Admin.Run("dism.exe", "/Online /Cleanup-Image /StartComponentCleanup /NoRestart");
+                var (code, output) = Admin.Run("dism.exe", "/Online /Cleanup-Image /StartComponentCleanup /NoRestart");
                 // Only the last line of the DISM output is put into the message, since that line
                 // carries the error text.
                 if (code != 0)
@@ -166,7 +166,7 @@ public static class CleanupService
     /// Skipping reparse points keeps recursion and deletion inside the target folder.
     /// IgnoreInaccessible keeps one denied folder from stopping the whole walk.
     /// </summary>
-    private static readonly EnumerationOptions Enum = new()
+    private static readonly EnumerationOptions EnumRecursive = new()
     {
         RecurseSubdirectories = true,
         IgnoreInaccessible = true,
@@ -223,7 +223,7 @@ public static class CleanupService
         foreach (var dir in ExpandDirs(t.Path))
         {
             IEnumerable<FileInfo> files;
-            try { files = new DirectoryInfo(dir).EnumerateFiles(t.Pattern, t.Recurse ? Enum : EnumFlat); }
+            try { files = new DirectoryInfo(dir).EnumerateFiles(t.Pattern, t.Recurse ? EnumRecursive : EnumFlat); }
             catch { continue; }
             foreach (var f in files)
             {
@@ -332,7 +332,7 @@ public static class CleanupService
         List<string> dirs;
         // Longest paths first, so children are removed before their parents. A parent emptied by
         // deleting its child then passes the emptiness check later in the same pass.
-        try { dirs = Directory.EnumerateDirectories(root, "*", Enum).OrderByDescending(d => d.Length).ToList(); }
+        try { dirs = Directory.EnumerateDirectories(root, "*", EnumRecursive).OrderByDescending(d => d.Length).ToList(); }
         catch { return; }
         foreach (var d in dirs)
             try { if (!Directory.EnumerateFileSystemEntries(d).Any()) Directory.Delete(d); }

@@ -87,10 +87,10 @@ public static class CoverService
     /// tried first, then the numbered CDN paths; the first host that answers wins. Null = nothing.
     static async Task<byte[]?> DownloadHeaderAsync(int appId)
     {
-        string? community = null;
+        string? storeHeader = null;
         try
         {
-            // Any failure here (HTTP error, missing property, success false) just leaves community
+            // Any failure here (HTTP error, missing property, success false) just leaves storeHeader
             // null and falls through to the fixed CDN paths.
             using var doc = System.Text.Json.JsonDocument.Parse(
                 await Http.GetStringAsync($"https://store.steampowered.com/api/appdetails?appids={appId}&filters=basic"));
@@ -100,7 +100,7 @@ public static class CoverService
                 && data.GetProperty("data").TryGetProperty("header_image", out var img)
                 && img.GetString() is { Length: > 0 } h)
             {
-                community = h;
+                storeHeader = h;
             }
         }
         catch { }
@@ -111,12 +111,12 @@ public static class CoverService
             $"https://cdn.cloudflare.steamstatic.com/steam/apps/{appId}/header.jpg",
         };
         // An alt_assets header goes last, after the numbered paths.
-        var community2 = community is not null && community.Contains("header_alt_assets", StringComparison.OrdinalIgnoreCase);
+        var isAltAssets = storeHeader is not null && storeHeader.Contains("header_alt_assets", StringComparison.OrdinalIgnoreCase);
         // Order is store header first, then the two CDN paths, unless the store header is an
         // alt_assets one, which moves to the end.
-        string[] urls = community is null ? numbered
-            : community2 ? [.. numbered, community]
-            : [community, .. numbered];
+        string[] urls = storeHeader is null ? numbered
+            : isAltAssets ? [.. numbered, storeHeader]
+            : [storeHeader, .. numbered];
         foreach (var url in urls)
         {
             // One bad URL must not kill the rest.
@@ -225,20 +225,20 @@ public static class CoverService
         var w = px.PixelWidth;
         var h = px.PixelHeight;
         // Four bytes per pixel in B, G, R, A order; the stride is width * 4.
-        var b = new byte[w * h * 4];
-        px.CopyPixels(b, w * 4, 0);
+        var pixels = new byte[w * h * 4];
+        px.CopyPixels(pixels, w * 4, 0);
         long r = 0, g = 0, bl = 0, n = 0;
-        for (var i = 0; i < b.Length; i += 4)
+        for (var i = 0; i < pixels.Length; i += 4)
         {
             // Pixels under half opacity are skipped so transparent corners don't pull the average
             // toward black.
-            if (b[i + 3] < 128)
+            if (pixels[i + 3] < 128)
             {
                 continue;
             }
-            bl += b[i];
-            g += b[i + 1];
-            r += b[i + 2];
+            bl += pixels[i];
+            g += pixels[i + 1];
+            r += pixels[i + 2];
             n++;
         }
         // No opaque pixels: fall back to a fixed tint.

@@ -112,11 +112,10 @@ public static partial class DriverCheck
         // or desktop series as described above.
         var hit = laptop ? hits.MaxBy(h => h.parent) : hits.MinBy(h => h.parent);
 
-        var j = Http.GetStringAsync(
+        var json = Http.GetStringAsync(
             $"https://gfwsl.geforce.com/services_toolkit/services/com/nvidia/services/AjaxDriverService.php" +
-            $"?func=DriverManualLookup&psid={hit.parent}&pfid={hit.val}&osID=57&languageCode=1033&isWHQL=1&dch=1&sort1=0&numberOfResults=1",
-            cancellationToken: default).GetAwaiter().GetResult();
-        using var doc = JsonDocument.Parse(j);
+            $"?func=DriverManualLookup&psid={hit.parent}&pfid={hit.val}&osID=57&languageCode=1033&isWHQL=1&dch=1&sort1=0&numberOfResults=1").GetAwaiter().GetResult();
+        using var doc = JsonDocument.Parse(json);
 
         // Only the first result is read, since the query asks for numberOfResults=1. A missing
         // property or an empty IDS array throws, and Check catches it.
@@ -134,7 +133,7 @@ public static partial class DriverCheck
         return (version, date, url);
     }
 
-    [System.Text.RegularExpressions.GeneratedRegex("<LookupValue ParentID=\"(\\d+)\"[^>]*>\\s*<Name>([^<]*)</Name>\\s*<Value>(\\d+)</Value>")]
+    [GeneratedRegex("<LookupValue ParentID=\"(\\d+)\"[^>]*>\\s*<Name>([^<]*)</Name>\\s*<Value>(\\d+)</Value>")]
     private static partial Regex ProductRx();
 
     static string Normalize(string s) =>
@@ -148,6 +147,6 @@ public static partial class DriverCheck
     }
 
     /// <summary>Opens the driver's details page, or NVIDIA's driver page, in the default browser.</summary>
-    public static void OpenDownload(DriverInfo i) =>
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(i.DetailsUrl ?? "https://www.nvidia.com/drivers/") { UseShellExecute = true });
+    public static void OpenDownload(DriverInfo info) =>
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(info.DetailsUrl ?? "https://www.nvidia.com/drivers/") { UseShellExecute = true });
 }

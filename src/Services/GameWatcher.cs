@@ -15,7 +15,7 @@ public sealed class GameWatcher
     // Guards ticks against Stop: a tick and Stop never overlap, so a boost is undone exactly once.
     readonly object _lock = new();
     System.Threading.Timer? _timer;
-    bool _vibrance;
+    bool _vibranceChanged;
     // The scheme active before the boost, kept only in memory: BackupStore.PowerPlan belongs to
     // the powerplan tweak and must not be overwritten by a temporary switch.
     string? _prevScheme;
@@ -70,7 +70,7 @@ public sealed class GameWatcher
     void Begin(GameProfile p)
     {
         // Each step stands alone: one that fails (no driver, no rights) must not skip the others.
-        if (p.ChangeVibrance && Vibrance.IsSupported) Try(() => { Vibrance.SetPercent(p.Vibrance); _vibrance = true; });
+        if (p.ChangeVibrance && Vibrance.IsSupported) Try(() => { Vibrance.SetPercent(p.Vibrance); _vibranceChanged = true; });
         if (p.HighPriority && Admin.IsElevated) Try(() => SetHighPriority(p, true));
         if (p.UltimatePower) Try(() => { var prev = TweakService.ActiveScheme(); TweakService.ActivateUltimate(); _prevScheme = prev; });
         if (p.PurgeStandby && Admin.IsElevated) Try(() => TweakService.PurgeStandby());
@@ -88,11 +88,11 @@ public sealed class GameWatcher
     {
         var p = Active!;
         // Back to the desktop value; null means the neutral 50.
-        if (_vibrance) Try(() => Vibrance.SetPercent(AppSettings.Current.DesktopVibrance ?? 50));
+        if (_vibranceChanged) Try(() => Vibrance.SetPercent(AppSettings.Current.DesktopVibrance ?? 50));
         if (_prevScheme is { } prev) Try(() => TweakService.SetScheme(prev));
         // Release is a no-op unless Request ran (TimerResolution keeps that state itself).
         Try(TimerResolution.Release);
-        _vibrance = false;
+        _vibranceChanged = false;
         _prevScheme = null;
         Active = null;
         if (notify && AppSettings.Current.BoostNotifications)

@@ -122,7 +122,7 @@ public static class NvidiaProfiles
     static nint Alloc(int size)
     {
         var p = Marshal.AllocHGlobal(size);
-        unsafe_Zero(p, size);
+        Zero(p, size);
         return p;
     }
 
@@ -130,7 +130,7 @@ public static class NvidiaProfiles
     /// The memory is zeroed in chunks of at most 64 KiB through a reusable buffer, because
     /// AllocHGlobal leaves it uninitialized and the driver reads the unused string slots.
     /// </summary>
-    static void unsafe_Zero(nint p, int size)
+    static void Zero(nint p, int size)
     {
         var buf = new byte[Math.Min(size, 65536)];
         for (int i = 0; i < size; i += buf.Length)

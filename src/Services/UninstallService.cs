@@ -168,8 +168,8 @@ public static class UninstallService
                 Folder(loc, key.Length > 1 && dirName.Length > 1 && dirName.Contains(key), "Installationsordner des Programms");
             }
 
-            var lad = Dir(Environment.SpecialFolder.LocalApplicationData);
-            string[] dataRoots = [lad, Path.Combine(lad, "Programs"), Dir(Environment.SpecialFolder.ApplicationData),
+            var localAppData = Dir(Environment.SpecialFolder.LocalApplicationData);
+            string[] dataRoots = [localAppData, Path.Combine(localAppData, "Programs"), Dir(Environment.SpecialFolder.ApplicationData),
                 Path.Combine(Profile, "AppData", "LocalLow"), Dir(Environment.SpecialFolder.ProgramFiles),
                 Dir(Environment.SpecialFolder.ProgramFilesX86), Dir(Environment.SpecialFolder.CommonApplicationData)];
             foreach (var root in dataRoots.Where(r => r.Length > 0 && Directory.Exists(r)))

@@ -147,8 +147,8 @@ public static class UpdateService
         {
             var old = Environment.ProcessPath + ".old";
             if (File.Exists(old)) File.Delete(old);
-            var named = Environment.ProcessPath + ".new";
-            if (File.Exists(named)) File.Delete(named);
+            var newExe = Environment.ProcessPath + ".new";
+            if (File.Exists(newExe)) File.Delete(newExe);
         }
         catch { /* Datei evtl. noch gesperrt */ }
     }
