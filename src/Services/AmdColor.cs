@@ -69,7 +69,7 @@ internal static class AmdColor
 			for (int a = 0; a < Math.Min(n, 32); a++)
 			for (int d = 0; d < 8; d++)
 			{
-				if (ADL2_Display_Color_Get(_ctx, a, d, Saturation, out _, out _, out var min, out var max, out _) != ADL_OK || max <= 0) continue;
+				if (ADL2_Display_Color_Get(_ctx, a, d, Saturation, out _, out _, out _, out var max, out _) != ADL_OK || max <= 0) continue;
 				Targets.Add((a, d));
 			}
 			if (Targets.Count == 0) Error = "Kein Bildschirm an der AMD-Karte gefunden.";

@@ -1,5 +1,3 @@
-using PcOptimizer.Core;
-
 namespace PcOptimizer.Services;
 
 /// <summary>

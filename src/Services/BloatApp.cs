@@ -1,5 +1,3 @@
-using Loc = PcOptimizer.Core.Loc;
-
 namespace PcOptimizer.Services;
 
 /// <summary>

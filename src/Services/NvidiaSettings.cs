@@ -65,7 +65,7 @@ public static class NvidiaSettings
     /// The driver rejects a buffer whose version word does not match, so this is written at offset
     /// 0 before every get or set call.
     /// </summary>
-    private const uint SettingVersion = 0x13020; // sizeof(NVDRS_SETTING) | (1<<16)
+    private const uint SettingVersion = SettingSize | (1 << 16);
     private const int OffId = 4100, OffType = 4104, OffCurrent = 8220;
     private const int NVAPI_SETTING_NOT_FOUND = -160;
 
@@ -75,9 +75,9 @@ public static class NvidiaSettings
         if (!IsSupported) throw new InvalidOperationException("Keine NVIDIA-Grafikkarte gefunden.");
         var create = Fn<CreateSessionFn>(0x0694D52E);      // DRS_CreateSession
         var load = Fn<SessionFn>(0x375DBD6B);              // DRS_LoadSettings
-        var end = Fn<SessionFn>(0xFCBC7E14);               // DRS_SaveSettings
+        var saveSettings = Fn<SessionFn>(0xFCBC7E14);      // DRS_SaveSettings
         var destroy = Fn<SessionFn>(0xDAD9CFF8);           // DRS_DestroySession
-        var base_ = Fn<BaseProfileFn>(0xDA8466A0);         // DRS_GetBaseProfile
+        var getBaseProfile = Fn<BaseProfileFn>(0xDA8466A0); // DRS_GetBaseProfile
 
         // The session is destroyed in finally even if loading, profile lookup or the action
         // throws, so no driver session leaks.
@@ -85,11 +85,11 @@ public static class NvidiaSettings
         try
         {
             Check(load(s), "Laden");
-            Check(base_(s, out nint profile), "Basisprofil");
+            Check(getBaseProfile(s, out nint profile), "Basisprofil");
             T result = action(s, profile);
             // Changes only reach the driver when the session is saved; read-only calls skip this
             // so nothing is written back.
-            if (save) Check(end(s), "Speichern");
+            if (save) Check(saveSettings(s), "Speichern");
             return result;
         }
         finally { destroy(s); }
@@ -101,7 +101,7 @@ public static class NvidiaSettings
     }
 
     /// <summary>Aktueller Wert der Einstellung (null = im Profil nicht gesetzt → Standardwert).</summary>
-    public static uint? Get(Setting s) => WithBaseProfile<uint?>(((nint session, nint profile) =>
+    public static uint? Get(Setting s) => WithBaseProfile<uint?>((session, profile) =>
     {
         var getSetting = Fn<GetSettingFn>(0x73BF8338);
         nint buf = Marshal.AllocHGlobal(SettingSize);
@@ -119,12 +119,12 @@ public static class NvidiaSettings
             return (uint)Marshal.ReadInt32(buf, OffCurrent);
         }
         finally { Marshal.FreeHGlobal(buf); }
-    }));
+    });
 
     public static bool IsActive(Setting s)
     {
         // Any driver or interop failure counts as inactive so the score check never throws.
-        try { uint? v = Get(s); return v == s.Value; } catch { return false; }
+        try { return Get(s) == s.Value; } catch { return false; }
     }
 
     /// <summary>Setzt die Einstellung ins Basisprofil.
@@ -156,7 +156,7 @@ public static class NvidiaSettings
         BackupStore.Save();
     }
 
-    private static void Write(uint id, uint value) => WithBaseProfile(((nint session, nint profile) =>
+    private static void Write(uint id, uint value) => WithBaseProfile((session, profile) =>
     {
         var setSetting = Fn<SetSettingFn>(0x577DD202);
         nint buf = Marshal.AllocHGlobal(SettingSize);
@@ -172,9 +172,9 @@ public static class NvidiaSettings
             return true;
         }
         finally { Marshal.FreeHGlobal(buf); }
-    }), save: true);
+    }, save: true);
 
-    private static void Delete(uint id) => WithBaseProfile(((nint session, nint profile) =>
+    private static void Delete(uint id) => WithBaseProfile((session, profile) =>
     {
         var deleteSetting = Fn<DeleteSettingFn>(0xE4A26362);
         int status = deleteSetting(session, profile, id);
@@ -182,7 +182,7 @@ public static class NvidiaSettings
         // be repeated.
         if (status != 0 && status != NVAPI_SETTING_NOT_FOUND) Check(status, "Zurücksetzen");
         return true;
-    }), save: true);
+    }, save: true);
 
     /// <summary>Name einer Setting-ID aus der DRS-Datenbank (Diagnose).</summary>
     public static string? NameOf(uint id)

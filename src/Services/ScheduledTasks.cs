@@ -91,7 +91,7 @@ public static class ScheduledTasks
         dynamic service = Connect();
         // GetDirectoryName turns a root-level task path into "\", which has length 1 and is passed
         // on; null or empty falls back to the root folder.
-        dynamic task = service.GetFolder(System.IO.Path.GetDirectoryName(t.Path) is { Length: > 0 } d ? d : "\\")
+        dynamic task = service.GetFolder(Path.GetDirectoryName(t.Path) is { Length: > 0 } d ? d : "\\")
                              .GetTask(t.Name);
         task.Enabled = enabled;
         // The local item is updated only after the COM setter returns, so a failed change leaves

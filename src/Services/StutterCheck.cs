@@ -206,17 +206,15 @@ public static class StutterCheck
         foreach (var mon in DisplayService.Monitors())
         {
             // A 1 Hz gap still counts as full rate, so 143 against 144 is not flagged.
-            if (mon.MaxHz > mon.CurrentHz + 1)
+            if (mon.IsBelowMax)
             {
-                // The lambda captures this copy, so the fix uses the monitor it was created for.
-                var m = mon;
                 yield return new()
                 {
                     Level = FindingLevel.Bad,
                     Title = Loc.F("Bildschirm läuft mit {0} statt {1} Hz", mon.CurrentHz, mon.MaxHz),
                     Detail = Loc.F("{0}: Windows nutzt nicht die volle Bildwiederholrate – das Spiel wirkt dadurch ruckeliger, selbst bei hohen FPS.", mon.Name),
                     FixText = Loc.F("Auf {0} Hz stellen", mon.MaxHz),
-                    Fix = () => { DisplayService.SetMaxRefresh(m); return Loc.F("{0} läuft jetzt mit {1} Hz.", m.Name, m.MaxHz); },
+                    Fix = () => { DisplayService.SetMaxRefresh(mon); return Loc.F("{0} läuft jetzt mit {1} Hz.", mon.Name, mon.MaxHz); },
                 };
             }
             else

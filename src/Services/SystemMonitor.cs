@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using LibreHardwareMonitor.Hardware;
 using PcOptimizer.Core;
@@ -51,16 +52,16 @@ public sealed class SystemMonitor : IDisposable
             if (Paused) continue;
             try
             {
-                var mem = new Core.Native.MEMORYSTATUSEX();
-                Core.Native.GlobalMemoryStatusEx(mem);
-                double? cpu = _lastCpuTemp, gpu = _lastGpuTemp;
+                var mem = new Native.MEMORYSTATUSEX();
+                Native.GlobalMemoryStatusEx(mem);
+                double? cpuTemp = _lastCpuTemp, gpuTemp = _lastGpuTemp;
                 // Temperatures are read every second tick and the previous values are reused in
                 // between, because updating every hardware node is costly.
                 if (_tick % 2 == 0)
                 {
-                    cpu = null; gpu = null;
-                    ReadTemps(ref cpu, ref gpu);
-                    _lastCpuTemp = cpu; _lastGpuTemp = gpu;
+                    cpuTemp = null; gpuTemp = null;
+                    ReadTemps(ref cpuTemp, ref gpuTemp);
+                    _lastCpuTemp = cpuTemp; _lastGpuTemp = gpuTemp;
                 }
                 // Sensor load is only set by ReadTemps, so with a sensor GPU it can be up to one
                 // tick stale; without one the performance counters are summed instead.
@@ -68,12 +69,12 @@ public sealed class SystemMonitor : IDisposable
                 var snap = new Snapshot
                 {
                     Cpu = SampleCpu(),
-                    Ram = (int)mem.dwMemoryLoad,
+                    Ram = mem.dwMemoryLoad,
                     RamTotal = mem.ullTotalPhys,
                     RamUsed = mem.ullTotalPhys - mem.ullAvailPhys,
                     Gpu = gpuLoad,
-                    CpuTemp = cpu,
-                    GpuTemp = gpu,
+                    CpuTemp = cpuTemp,
+                    GpuTemp = gpuTemp,
                     TopProcesses = _tick % 3 == 0 ? SampleProcesses() : null,
                     Disks = _tick % 10 == 0 ? SampleDisks() : null,
                 };
@@ -250,7 +251,7 @@ public sealed class SystemMonitor : IDisposable
     private nint _spiBuf;
     private int _spiLen;
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+    [MethodImpl(MethodImplOptions.Synchronized)]
     internal List<(int Pid, string Name, TimeSpan Cpu, long Memory)> ProcessSnapshot()
     {
         var result = new List<(int pid, string name, TimeSpan t, long ram)>(320);

@@ -65,7 +65,7 @@ public static class Vibrance
             var nvInit = Fn<InitFn>(0x0150E828u);
             _enum = Fn<EnumDisplayFn>(0x9ABDD40Du);
             _get = Fn<GetDvcFn>(0x4085DE45u);
-            _set = Fn<SetDvcFn>(0x0172409B4u);
+            _set = Fn<SetDvcFn>(0x172409B4u);
 
             if (nvInit == null || _enum == null || _get == null || _set == null)
             {

@@ -21,14 +21,14 @@ public static class WindowedGames
     /// Parses "a=1;b=2;"; entries without '=' are dropped, and for duplicate keys, compared
     /// case-insensitively, the last one wins.
     /// </summary>
-    private static System.Collections.Generic.Dictionary<string, string> Parse(string s) =>
+    private static Dictionary<string, string> Parse(string s) =>
         s.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Select(p => p.Split('=', 2))
             .Where(p => p.Length == 2)
             .GroupBy(p => p[0], StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.Last()[1], StringComparer.OrdinalIgnoreCase);
 
-    private static string Join(System.Collections.Generic.Dictionary<string, string> d) =>
+    private static string Join(Dictionary<string, string> d) =>
         string.Concat(d.Select(kv => kv.Key + "=" + kv.Value + ";"));
 
     /// <summary>Status fürs UI: true, wenn der Schlüssel auf 1 steht.</summary>
@@ -66,7 +66,7 @@ public static class WindowedGames
 
     private static void Write(string value)
     {
-        using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Path, true)!;
+        using var key = Registry.CurrentUser.CreateSubKey(Path, true)!;
         // Leer → Wert loeschen statt einen leeren Eintrag zu schreiben.
         if (value.Length == 0) key.DeleteValue(Name, false);
         else key.SetValue(Name, value, RegistryValueKind.String);

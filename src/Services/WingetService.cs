@@ -10,9 +10,9 @@ public static partial class WingetService
 
     private static string? Find()
     {
-        string p = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        string p = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "Microsoft", "WindowsApps", "winget.exe");
-        return System.IO.File.Exists(p) ? p : null;
+        return File.Exists(p) ? p : null;
     }
 
     private static (int code, string stdout) Run(string args, int timeoutMs)
