@@ -372,7 +372,7 @@ namespace PcOptimizer.Pages
         private void Shader_Click(object sender, RoutedEventArgs e)
         {
             if ((sender as FrameworkElement)?.Tag is not GameRow row) return;
-            var freed = GameLibrary.ClearShaderCache(row.G);
+            var freed = GameLibrary.ClearShaderCache(row.Game);
             row.Refresh();
             MainWindow.ShowToast(Loc.F("Shader-Cache von {0} geleert: {1} frei.", row.Name, Format.Bytes(freed)));
         }
@@ -382,18 +382,18 @@ namespace PcOptimizer.Pages
             if ((sender as FrameworkElement)?.Tag is not GameRow row || !row.HasPath) return;
             // The path is quoted so explorer.exe receives it as one argument, even when it
             // contains spaces.
-            Process.Start("explorer.exe", "\"" + row.G.Path + "\"");
+            Process.Start("explorer.exe", "\"" + row.Game.Path + "\"");
         }
 
         private void Uninstall_Click(object sender, RoutedEventArgs e)
         {
-            if ((sender as FrameworkElement)?.Tag is not GameRow row || row.G.UninstallUri is null) return;
+            if ((sender as FrameworkElement)?.Tag is not GameRow row || row.Game.UninstallUri is null) return;
             try
             {
                 // Shell execution lets a URI or a registered protocol open its own handler instead
                 // of being started as a file.
-                Process.Start(new ProcessStartInfo(row.G.UninstallUri) { UseShellExecute = true });
-                MainWindow.ShowToast(row.G.Source == "Steam"
+                Process.Start(new ProcessStartInfo(row.Game.UninstallUri) { UseShellExecute = true });
+                MainWindow.ShowToast(row.Game.Source == "Steam"
                         ? Loc.F("Steam fragt jetzt nach, ob {0} wirklich deinstalliert werden soll.", row.Name)
                         : Loc.F("Deinstalliere {0} in der geöffneten Liste bzw. im Launcher.", row.Name),
                     ToastKind.Info);
@@ -409,27 +409,27 @@ namespace PcOptimizer.Pages
 
             public GameRow(InstalledGame g, long largest)
             {
-                G = g;
+                Game = g;
                 // The value is clamped to at least 1 so Share cannot divide by zero.
                 _largest = Math.Max(1, largest);
             }
 
-            public InstalledGame G { get; }
-            public string Name => G.Name;
-            public string Source => G.Source;
-            public string SizeText => Format.Bytes(G.Bytes);
+            public InstalledGame Game { get; }
+            public string Name => Game.Name;
+            public string Source => Game.Source;
+            public string SizeText => Format.Bytes(Game.Bytes);
             /// <summary>
             /// This is the size relative to the largest game, from 0 to 100. For example, 25 GB
             /// against a largest game of 100 GB gives 25.
             /// </summary>
-            public double Share => 100.0 * G.Bytes / _largest;
-            public bool HasPath => G.Path is not null && Directory.Exists(G.Path);
+            public double Share => 100.0 * Game.Bytes / _largest;
+            public bool HasPath => Game.Path is not null && Directory.Exists(Game.Path);
             /// <summary>
             /// The shader button appears only when the cache is larger than 1 MiB (1,048,576
             /// bytes).
             /// </summary>
-            public bool HasShader => G.ShaderBytes > 1L << 20;
-            public string ShaderText => Loc.F("Shader-Cache {0} leeren", Format.Bytes(G.ShaderBytes));
+            public bool HasShader => Game.ShaderBytes > 1L << 20;
+            public string ShaderText => Loc.F("Shader-Cache {0} leeren", Format.Bytes(Game.ShaderBytes));
             public System.Windows.Media.ImageSource? Cover => _cover;
 
             /// <summary>Das echte Spielsymbol, wenn es keine Titelgrafik gibt.</summary>
@@ -437,7 +437,7 @@ namespace PcOptimizer.Pages
 
             /// <summary>Anfangsbuchstabe auf Markenfarbe – wenn es weder Titelgrafik noch Symbol gibt.</summary>
             public bool ShowInitial => _cover is null && _icon is null;
-            public string Initial => G.Name.Length > 0 ? char.ToUpperInvariant(G.Name[0]).ToString() : "?";
+            public string Initial => Game.Name.Length > 0 ? char.ToUpperInvariant(Game.Name[0]).ToString() : "?";
 
             /// <summary>Markenfarbe aus dem Spielsymbol, sonst eine feste Grundfarbe.</summary>
             public System.Windows.Media.Brush TileBrush
@@ -461,9 +461,9 @@ namespace PcOptimizer.Pages
                 {
                     var parts = new List<string>();
                     // This adds the drive root without its trailing backslash, for example "D:".
-                    if (G.Path is not null) parts.Add(Path.GetPathRoot(G.Path)?.TrimEnd('\\') ?? "");
-                    if (G.LastUpdated is { } t) parts.Add(Loc.F("zuletzt aktualisiert {0:dd.MM.yyyy}", t));
-                    if (G.Path is not null) parts.Add(G.Path);
+                    if (Game.Path is not null) parts.Add(Path.GetPathRoot(Game.Path)?.TrimEnd('\\') ?? "");
+                    if (Game.LastUpdated is { } t) parts.Add(Loc.F("zuletzt aktualisiert {0:dd.MM.yyyy}", t));
+                    if (Game.Path is not null) parts.Add(Game.Path);
                     return string.Join("  ·  ", parts.Where(p => p.Length > 0));
                 }
             }
@@ -472,15 +472,15 @@ namespace PcOptimizer.Pages
             {
                 var profile = new PcOptimizer.Core.GameProfile
                 {
-                    Name = G.Name,
-                    Exe = System.IO.Path.GetFileName(G.ExePath ?? ""),
-                    ExePath = G.ExePath,
-                    SteamAppId = G.SteamAppId > 0 ? G.SteamAppId : 0,
-                    IsCustom = G.SteamAppId <= 0,
+                    Name = Game.Name,
+                    Exe = System.IO.Path.GetFileName(Game.ExePath ?? ""),
+                    ExePath = Game.ExePath,
+                    SteamAppId = Game.SteamAppId > 0 ? Game.SteamAppId : 0,
+                    IsCustom = Game.SteamAppId <= 0,
                 };
 
                 // Spielsymbol sofort – sonst den Anfangsbuchstaben
-                if (G.ExePath is not null)
+                if (Game.ExePath is not null)
                     _icon = await Task.Run(() => PcOptimizer.Services.CoverService.GetIcon(profile));
                 // These change notifications are raised even without an icon, so the initial
                 // letter becomes visible.

@@ -64,8 +64,7 @@ public partial class DashboardPage : UserControl
         {
             // Analysis runs on the thread pool so the UI stays responsive; everything after the
             // await is back on the UI thread and may touch controls.
-            var report = await Task.Run(OptimizeService.Analyze);
-            _report = report;
+            _report = await Task.Run(OptimizeService.Analyze);
             // Resetting to 0 first makes each rescore animate up from zero instead of from the
             // previous score.
             ScoreRing.Value = 0;

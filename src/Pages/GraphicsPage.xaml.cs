@@ -37,11 +37,11 @@ public partial class GraphicsPage : UserControl
 
         public ObservableCollection<Opt> Options { get; } = new();
 
-        internal SettingRow(Def d) => D = d;
+        internal SettingRow(Def d) => Def = d;
 
-        internal Def D { get; }
-        public string Title => Loc.T(D.Title);
-        public string Description => Loc.T(D.Description);
+        internal Def Def { get; }
+        public string Title => Loc.T(Def.Title);
+        public string Description => Loc.T(Def.Description);
 
         public Opt? Selected
         {
@@ -71,13 +71,13 @@ public partial class GraphicsPage : UserControl
                 var current = v.Value ?? driverDefault;
 
                 string defLabel = global
-                    ? Loc.F("Treiber-Standard · {0}", Long(custom ? driverDefault : current))
-                    : custom ? Loc.T("Standard (NVIDIA / global)") : Loc.F("Standard · {0}", Long(current));
+                    ? Loc.F("Treiber-Standard · {0}", LabelFor(custom ? driverDefault : current))
+                    : custom ? Loc.T("Standard (NVIDIA / global)") : Loc.F("Standard · {0}", LabelFor(current));
 
                 Options.Clear();
                 var def = new Opt(defLabel, null);
                 Options.Add(def);
-                foreach (var (label, value) in D.Values)
+                foreach (var (label, value) in Def.Values)
                     Options.Add(new Opt(label, value));
 
                 // Steht ein Wert im Profil, der kein Auswahlpunkt ist (z. B. die aktuelle FPS oder
@@ -87,7 +87,7 @@ public partial class GraphicsPage : UserControl
                 if (custom)
                 {
                     var existing = Options.FirstOrDefault(o => o.Value == v.Value);
-                    shown = existing ?? new Opt(Long(v.Value!.Value), v.Value);
+                    shown = existing ?? new Opt(LabelFor(v.Value!.Value), v.Value);
                     if (!Options.Contains(shown)) Options.Add(shown);
                 }
                 _selected = null;                    // Raise im Setter, sonst zeichnet die
@@ -99,9 +99,9 @@ public partial class GraphicsPage : UserControl
                 _loading = false;
             }
 
-            string Long(uint x)
-                => D.Values.FirstOrDefault(o => o.Value == x).Label
-                   ?? (D.Id == FpsLimit ? (x == 0 ? Loc.T("Aus") : Loc.F("{0} FPS", x))
+            string LabelFor(uint x)
+                => Def.Values.FirstOrDefault(o => o.Value == x).Label
+                   ?? (Def.Id == FpsLimit ? (x == 0 ? Loc.T("Aus") : Loc.F("{0} FPS", x))
                    : "0x" + x.ToString("X"));
         }
     }
@@ -213,13 +213,13 @@ public partial class GraphicsPage : UserControl
         public GameItem(GameProfile p)
         {
             Art = new GamesPage.ProfileRow(p);
-            P = p;
+            Profile = p;
         }
 
         public GamesPage.ProfileRow Art { get; }
-        public GameProfile P { get; }
-        public string Name => P.Name;
-        public string ExeName => Path.GetFileName(P.Exe);
+        public GameProfile Profile { get; }
+        public string Name => Profile.Name;
+        public string ExeName => Path.GetFileName(Profile.Exe);
         public bool HasCustom { get => _custom; set => Set(ref _custom, value); }
         public bool IsRunning { get; init; }
     }
@@ -317,8 +317,7 @@ public partial class GraphicsPage : UserControl
 
     private async Task LoadDriverAsync()
     {
-        var d = await Task.Run(DriverCheck.Check);
-        _driver = d;
+        _driver = await Task.Run(DriverCheck.Check);
         if (_driver is null) return;        // offline/kein NVIDIA: keine Zeile
         DriverBox.Visibility = Visibility.Visible;
         if (_driver.IsOutdated)
@@ -375,14 +374,13 @@ public partial class GraphicsPage : UserControl
     private void FilterGames(string? select = null)
     {
         string q = GameSearch?.Text.Trim() ?? "";
-        select ??= (GameList.SelectedItem as GameItem)?.P.Exe;
-        string? keep = select;
+        select ??= (GameList.SelectedItem as GameItem)?.Profile.Exe;
         _games.Clear();
         foreach (var g in _allGames.Where(g => q.Length == 0
             || g.Name.Contains(q, StringComparison.CurrentCultureIgnoreCase)
-            || g.P.Exe.Contains(q, StringComparison.OrdinalIgnoreCase)))
+            || g.Profile.Exe.Contains(q, StringComparison.OrdinalIgnoreCase)))
             _games.Add(g);
-        GameList.SelectedItem = _games.FirstOrDefault(g => g.P.Exe == keep) ?? _games.FirstOrDefault();
+        GameList.SelectedItem = _games.FirstOrDefault(g => g.Profile.Exe == select) ?? _games.FirstOrDefault();
     }
 
     private void GameSearch_Changed(object sender, TextChangedEventArgs e)
@@ -403,16 +401,16 @@ public partial class GraphicsPage : UserControl
     private async Task LoadGameAsync(GameItem g)
     {
         int token = ++_loadToken;
-        var ids = _gameRows.Select(r => r.D.Id).ToList();
+        var ids = _gameRows.Select(r => r.Def.Id).ToList();
         try
         {
-            var (match, values) = await Task.Run(() => NvidiaProfiles.GetMany(Path.GetFileName(g.P.Exe), ids));
+            var (match, values) = await Task.Run(() => NvidiaProfiles.GetMany(Path.GetFileName(g.Profile.Exe), ids));
             if (token != _loadToken) return;     // ein anderes Spiel ist inzwischen ausgewählt
             ProfileBadge.Text = match is null
                 ? Loc.T("Noch kein NVIDIA-Profil – Nyra legt eins an")
                 : Loc.F("NVIDIA-Profil: {0}", match);
             foreach (var row in _gameRows)
-                    row.Show(values[row.D.Id], false, _defaults.GetValueOrDefault(row.D.Id));
+                    row.Show(values[row.Def.Id], false, _defaults.GetValueOrDefault(row.Def.Id));
             g.HasCustom = _gameRows.Any(r => r.IsCustom);
         }
         catch (Exception ex) { MainWindow.ShowToast(Loc.T(ex.Message), ToastKind.Error); }
@@ -422,10 +420,10 @@ public partial class GraphicsPage : UserControl
     {
         try
         {
-            var ids = _globalRows.Select(r => r.D.Id).ToList();
+            var ids = _globalRows.Select(r => r.Def.Id).ToList();
             var (_, values) = await Task.Run(() => NvidiaProfiles.GetMany(null, ids));
             foreach (var row in _globalRows)
-                row.Show(values[row.D.Id], true, _defaults.GetValueOrDefault(row.D.Id));
+                row.Show(values[row.Def.Id], true, _defaults.GetValueOrDefault(row.Def.Id));
         }
         catch (Exception ex) { MainWindow.ShowToast(Loc.T(ex.Message), ToastKind.Error); }
     }
@@ -447,16 +445,16 @@ public partial class GraphicsPage : UserControl
         row.IsBusy = true;
         try
         {
-            string? exe = global ? null : Path.GetFileName(g!.P.Exe);
+            string? exe = global ? null : Path.GetFileName(g!.Profile.Exe);
             await Task.Run(() =>
             {
                 if (global)
                 {
-                    if (opt.Value is { } v) NvidiaProfiles.SetGlobal(row.D.Id, v);
-                    else NvidiaProfiles.ResetGlobal(row.D.Id);
+                    if (opt.Value is { } v) NvidiaProfiles.SetGlobal(row.Def.Id, v);
+                    else NvidiaProfiles.ResetGlobal(row.Def.Id);
                 }
-                else if (opt.Value is { } v) NvidiaProfiles.SetForExe(exe!, g!.Name, row.D.Id, v);
-                else NvidiaProfiles.ResetForExe(exe!, row.D.Id);
+                else if (opt.Value is { } v) NvidiaProfiles.SetForExe(exe!, g!.Name, row.Def.Id, v);
+                else NvidiaProfiles.ResetForExe(exe!, row.Def.Id);
             });
             MainWindow.ShowToast(global
                 ? Loc.F("{0}: global gespeichert", row.Title)
@@ -478,7 +476,7 @@ public partial class GraphicsPage : UserControl
             MainWindow.ShowToast(Loc.T("NVIDIA-Einstellungen brauchen Admin-Rechte."), ToastKind.Error);
             return;
         }
-        string exe = Path.GetFileName(g.P.Exe);
+        string exe = Path.GetFileName(g.Profile.Exe);
         try
         {
             await Task.Run(() =>
@@ -498,10 +496,10 @@ public partial class GraphicsPage : UserControl
     {
         var g = _current;
         if (g is null || AppSettings.ReadOnly) return;
-        string exe = Path.GetFileName(g.P.Exe);
+        string exe = Path.GetFileName(g.Profile.Exe);
         try
         {
-            await Task.Run(() => { foreach (var row in _gameRows) NvidiaProfiles.ResetForExe(exe, row.D.Id); });
+            await Task.Run(() => { foreach (var row in _gameRows) NvidiaProfiles.ResetForExe(exe, row.Def.Id); });
             MainWindow.ShowToast(Loc.F("{0}: wieder NVIDIA-Standard.", g.Name), ToastKind.Success);
         }
         catch (Exception ex) { MainWindow.ShowToast(Loc.T(ex.Message), ToastKind.Error); }
@@ -516,7 +514,7 @@ public partial class GraphicsPage : UserControl
             await Task.Run(() =>
             {
                 foreach (var row in _globalRows.Where(r => r.IsCustom))
-                    NvidiaProfiles.ResetGlobal(row.D.Id);
+                    NvidiaProfiles.ResetGlobal(row.Def.Id);
             });
             MainWindow.ShowToast(Loc.T("Globale NVIDIA-Einstellungen zurückgesetzt."), ToastKind.Success);
         }

@@ -148,20 +148,20 @@ public partial class ProgramsPage
     public sealed class UpdateRow : Observable
     {
         bool _busy, _done;
-        string _status = "", _brush = "Muted";
+        string _status = "", _brushKey = "Muted";
 
-        public UpdateRow(AppUpdate u) => U = u;
-        public AppUpdate U { get; }
-        public string Name => U.Name;
-        public string Id => U.Id;
-        public string Version => Unknown ? Loc.T("unbekannt") : U.Version;
-        public string Available => U.Available;
+        public UpdateRow(AppUpdate u) => Item = u;
+        public AppUpdate Item { get; }
+        public string Name => Item.Name;
+        public string Id => Item.Id;
+        public string Version => Unknown ? Loc.T("unbekannt") : Item.Version;
+        public string Available => Item.Available;
         /// <summary>winget zeigt bei manchen Paketen (VPN-Clients) keine Versionsnummer.</summary>
-        public bool Unknown => U.Version.Length == 0 || U.Version.StartsWith('<')
-                               || U.Version.Equals("Unknown", StringComparison.OrdinalIgnoreCase)
-                               || U.Version.Equals("Unbekannt", StringComparison.OrdinalIgnoreCase);
+        public bool Unknown => Item.Version.Length == 0 || Item.Version.StartsWith('<')
+                               || Item.Version.Equals("Unknown", StringComparison.OrdinalIgnoreCase)
+                               || Item.Version.Equals("Unbekannt", StringComparison.OrdinalIgnoreCase);
         public string Status { get => _status; private set => Set(ref _status, value); }
-        public Brush StatusBrush => (Brush)Application.Current.FindResource(_brush);
+        public Brush StatusBrush => (Brush)Application.Current.FindResource(_brushKey);
         public Visibility ShowButton => _busy || _done ? Visibility.Collapsed : Visibility.Visible;
         public bool Done => _done;
 
@@ -169,9 +169,9 @@ public partial class ProgramsPage
         /// StatusBrush and ShowButton are computed from the fields, so their change is raised by
         /// hand after the fields are set.
         /// </summary>
-        public void SetState(string text, string brush, bool busy, bool done)
+        public void SetState(string text, string brushKey, bool busy, bool done)
         {
-            _brush = brush; _busy = busy; _done = done;
+            _brushKey = brushKey; _busy = busy; _done = done;
             Status = text;
             Raise(nameof(StatusBrush));
             Raise(nameof(ShowButton));
@@ -266,7 +266,7 @@ public partial class ProgramsPage
             r.SetState(Loc.T("wird aktualisiert …"), "AccentBright", true, false);
             // Each winget upgrade runs off the UI thread, and the loop awaits it, so only one
             // package is updated at a time.
-            var (success, err) = await Task.Run(() => WingetService.Upgrade(r.U));
+            var (success, err) = await Task.Run(() => WingetService.Upgrade(r.Item));
             if (success) { ok++; r.SetState("✓ " + Loc.T("aktuell"), "Good", false, true); }
             else { failed++; r.SetState("✗ " + (err.Length > 0 ? err : Loc.T("fehlgeschlagen")), "Bad", false, false); }
         }

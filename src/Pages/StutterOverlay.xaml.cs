@@ -77,10 +77,10 @@ public partial class StutterOverlay : UserControl
         private string? _fixText;
         private bool _done, _busy;
 
-        public Finding F { get; } = f;
-        public string Title => Loc.T(F.Title);
-        public string Detail => Loc.T(F.Detail);
-        public Brush DotBrush => (Brush)Application.Current.FindResource(F.Level switch
+        public Finding Finding { get; } = f;
+        public string Title => Loc.T(Finding.Title);
+        public string Detail => Loc.T(Finding.Detail);
+        public Brush DotBrush => (Brush)Application.Current.FindResource(Finding.Level switch
         {
             FindingLevel.Bad => "Bad", FindingLevel.Warn => "Warn",
             FindingLevel.Info => "AccentBright", _ => "Good",
@@ -88,12 +88,12 @@ public partial class StutterOverlay : UserControl
         /// <summary>
         /// A row offers a button only if it has a label and either an action or a target area.
         /// </summary>
-        public bool HasFix => F.FixText != null && (F.Fix != null || F.GoTo != null);
+        public bool HasFix => Finding.FixText != null && (Finding.Fix != null || Finding.GoTo != null);
         public string FixText
         {
             // The label set after a fix wins over the finding's own; with neither, an empty string
             // is translated.
-            get => Loc.T(_fixText ?? F.FixText ?? "");
+            get => Loc.T(_fixText ?? Finding.FixText ?? "");
             set => Set(ref _fixText, value);
         }
         public bool CanFix => !_done && !_busy;
@@ -107,13 +107,13 @@ public partial class StutterOverlay : UserControl
         if ((sender as FrameworkElement)?.Tag is not FindingRow row) return;
 
         // Navigation wins over a fix; the dialog first fades out and only then switches the page.
-        if (row.F.GoTo is { } page)                            // diese Sache liegt in einem anderen Bereich
+        if (row.Finding.GoTo is { } page)                            // diese Sache liegt in einem anderen Bereich
         {
             Close(() => _navigate(page));
             return;
         }
         // In read-only mode a fix button does nothing.
-        if (row.F.Fix is not { } fix || AppSettings.ReadOnly) return;
+        if (row.Finding.Fix is not { } fix || AppSettings.ReadOnly) return;
 
         row.SetBusy(true);
         try

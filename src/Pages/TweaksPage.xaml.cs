@@ -260,8 +260,7 @@ public partial class TweaksPage : UserControl
             // updates its bar as soon as its own result arrives.
             foreach (var row in rows)
             {
-                var target = row.Target;
-                row.Result = await PingService.MeasureAsync(target, 5);
+                row.Result = await PingService.MeasureAsync(row.Target, 5);
             }
         }
         catch (Exception ex) { MainWindow.ShowToast(ex.Message, ToastKind.Error); }
@@ -420,22 +419,22 @@ public partial class TweaksPage : UserControl
 
     public sealed class PingRow : Observable
     {
-        private PingResult? _r;
+        private PingResult? _result;
         public PingRow(PingTarget t) => Target = t;
         public PingTarget Target { get; }
         public string Name => Loc.T(Target.Name);
         public string Group => Loc.T(Target.Group);
 
-        public PingResult? Result { get { return _r; } set { _r = value; Raise(string.Empty); } }
+        public PingResult? Result { get { return _result; } set { _result = value; Raise(string.Empty); } }
         /// <summary>
         /// This is clamped to the ProgressBar Maximum of 200. No result gives 0, and 350 ms shows
         /// as a full bar.
         /// </summary>
-        public double Bar => Math.Min(_r?.MedianMs ?? 0, 200);          // 200 ms = volle Leiste
-        public string MsText => _r == null ? "…" : _r.MedianMs is double ms ? $"{ms:0} ms" : Loc.T("keine Antwort");
-        public string Extra => _r is { Ok: true } ? Loc.F("Jitter {0:0.#} ms", _r.JitterMs) + (_r.Lost > 0 ? Loc.F(" · {0} verloren", _r.Lost) : "") : "";
+        public double Bar => Math.Min(_result?.MedianMs ?? 0, 200);          // 200 ms = volle Leiste
+        public string MsText => _result == null ? "…" : _result.MedianMs is double ms ? $"{ms:0} ms" : Loc.T("keine Antwort");
+        public string Extra => _result is { Ok: true } ? Loc.F("Jitter {0:0.#} ms", _result.JitterMs) + (_result.Lost > 0 ? Loc.F(" · {0} verloren", _result.Lost) : "") : "";
 
         public System.Windows.Media.Brush Brush => (System.Windows.Media.Brush)Application.Current.FindResource(
-            _r?.MedianMs is double ms ? (ms < 40 ? "Good" : ms < 90 ? "Warn" : "Bad") : "Faint");
+            _result?.MedianMs is double ms ? (ms < 40 ? "Good" : ms < 90 ? "Warn" : "Bad") : "Faint");
     }
 }

@@ -27,12 +27,12 @@ public partial class UninstallOverlay : UserControl
         /// <summary>
         /// Only strong matches start out ticked, so the user has to opt in to the weaker ones.
         /// </summary>
-        public LeftoverRow(Leftover l) { L = l; _selected = l.Strong; }
-        public Leftover L { get; }
-        public string Path => L.Path;
-        public string Reason => L.Reason.T();
-        public string Icon => L.Kind switch { LeftoverKind.File => "\uE8A5", LeftoverKind.Registry => "\uE74C", _ => "\uE8B7" };
-        public string SizeText => L.Bytes > 0 ? Format.Bytes(L.Bytes) : "";
+        public LeftoverRow(Leftover l) { Leftover = l; _selected = l.Strong; }
+        public Leftover Leftover { get; }
+        public string Path => Leftover.Path;
+        public string Reason => Leftover.Reason.T();
+        public string Icon => Leftover.Kind switch { LeftoverKind.File => "\uE8A5", LeftoverKind.Registry => "\uE74C", _ => "\uE8B7" };
+        public string SizeText => Leftover.Bytes > 0 ? Format.Bytes(Leftover.Bytes) : "";
         /// <summary>
         /// Changed fires only when Set reports a real change, so the review button recounts only on
         /// actual toggles.
@@ -224,7 +224,7 @@ public partial class UninstallOverlay : UserControl
         else
         {
             SetStage(Stage.Review);
-            Sub.Text = "{0} Reste gefunden ({1}). Sichere Treffer sind vorausgewählt.".F(_rows.Count, Format.Bytes(_rows.Sum(r => r.L.Bytes)));
+            Sub.Text = "{0} Reste gefunden ({1}). Sichere Treffer sind vorausgewählt.".F(_rows.Count, Format.Bytes(_rows.Sum(r => r.Leftover.Bytes)));
         }
     }
 
@@ -232,7 +232,7 @@ public partial class UninstallOverlay : UserControl
     {
         // The selection is copied before the background call, so later toggles cannot change what
         // is removed.
-        var items = _rows.Where(r => r.Selected).Select(r => r.L).ToList();
+        var items = _rows.Where(r => r.Selected).Select(r => r.Leftover).ToList();
         PrimaryButton.IsEnabled = false;
         var res = await Task.Run(() => UninstallService.Remove(items, _app.Name));
         // The backup file must be set before SetStage(Done), which uses it to decide whether to
