@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -36,21 +35,21 @@ namespace PcOptimizer.Pages
         /// </summary>
         bool MatchesSearch(ProfileRow r) =>
             r.Name.Contains(_search, StringComparison.CurrentCultureIgnoreCase) ||
-            r.P.Exe.Contains(_search, StringComparison.OrdinalIgnoreCase);
+            r.Profile.Exe.Contains(_search, StringComparison.OrdinalIgnoreCase);
 
         public sealed class ProfileRow : Observable
         {
             System.Windows.Media.ImageSource? _cover;
             CoverService.IconArt _icon;
 
-            public ProfileRow(GameProfile p) => P = p;
-            public GameProfile P { get; }
-            public string Name => P.Name;
-            public bool IsCustom => P.IsCustom;
+            public ProfileRow(GameProfile p) => Profile = p;
+            public GameProfile Profile { get; }
+            public string Name => Profile.Name;
+            public bool IsCustom => Profile.IsCustom;
 
             /// <summary>Anfangsbuchstabe als Platzhalter ohne Grafik.</summary>
-            public string Initial => P.Name.Length > 0
-                ? char.ToUpperInvariant(P.Name[0]).ToString()
+            public string Initial => Profile.Name.Length > 0
+                ? char.ToUpperInvariant(Profile.Name[0]).ToString()
                 : "?";
 
             // --- auffällige Platzhalter-Kachel ohne Grafik ---
@@ -87,7 +86,7 @@ namespace PcOptimizer.Pages
                     {
                         // Picks one of the six fixed tiles from the exe name, for example a hash
                         // of 14 gives index 14 % 6 = 2.
-                        var (c1, c2) = Tiles[Math.Abs(StableHash(P.Exe) % Tiles.Length)];
+                        var (c1, c2) = Tiles[Math.Abs(StableHash(Profile.Exe) % Tiles.Length)];
                         b = new System.Windows.Media.LinearGradientBrush(
                             (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(c1),
                             (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(c2), 45);
@@ -101,11 +100,11 @@ namespace PcOptimizer.Pages
 
             public async System.Threading.Tasks.Task LoadArtAsync()
             {
-                _icon = await System.Threading.Tasks.Task.Run(() => CoverService.GetIcon(P));
+                _icon = await System.Threading.Tasks.Task.Run(() => CoverService.GetIcon(Profile));
                 // The icon comes first, from a worker thread, so the tile changes from the initial
                 // letter to the tinted icon tile before the slower cover download finishes.
                 Raise(nameof(IconImage)); Raise(nameof(TileBrush)); Raise(nameof(ShowInitial));
-                _cover = await CoverService.GetCoverAsync(P);
+                _cover = await CoverService.GetCoverAsync(Profile);
                 Raise(nameof(Cover)); Raise(nameof(HasCover));
                 // IconImage and ShowInitial depend on _cover, so they are raised again once the
                 // cover is known.
@@ -149,56 +148,56 @@ namespace PcOptimizer.Pages
 
             public bool Enabled
             {
-                get => P.Enabled;
+                get => Profile.Enabled;
                 set
                 {
                     // Returns early when nothing changed, so priority is not set again and no save
                     // is triggered.
-                    if (P.Enabled == value) return;
-                    P.Enabled = value;
+                    if (Profile.Enabled == value) return;
+                    Profile.Enabled = value;
                     // Priority changes only if the profile asks for it and the process has admin
                     // rights. Turning the profile off also resets the priority.
-                    if (P.HighPriority && Admin.IsElevated) TrySetPriority(value);
+                    if (Profile.HighPriority && Admin.IsElevated) TrySetPriority(value);
                     Changed();
                 }
             }
-            public bool ChangeVibrance { get => P.ChangeVibrance; set { P.ChangeVibrance = value; Changed(); } }
+            public bool ChangeVibrance { get => Profile.ChangeVibrance; set { Profile.ChangeVibrance = value; Changed(); } }
             public double Vibrance
             {
-                get => P.Vibrance;
+                get => Profile.Vibrance;
                 set
                 {
                     // The slider reports fractional values. Rounding and returning early when the
                     // whole number is unchanged avoids a refresh and a save on every small drag
                     // step.
                     var v = (int)Math.Round(value);
-                    if (v == P.Vibrance) return;
-                    P.Vibrance = v;
+                    if (v == Profile.Vibrance) return;
+                    Profile.Vibrance = v;
                     Raise(nameof(VibranceText));
                     // raiseAll: false raises only Summary. Raising every property would re-read
                     // Vibrance and the other bindings while the user is still dragging.
                     Changed(raiseAll: false);
                 }
             }
-            public string VibranceText => $"{P.Vibrance} %";
+            public string VibranceText => $"{Profile.Vibrance} %";
             public bool HighPriority
             {
-                get => P.HighPriority;
+                get => Profile.HighPriority;
                 // The high priority setting only reaches the game when the profile is on and the
                 // app runs elevated. Otherwise it is only stored.
-                set { P.HighPriority = value; if (P.Enabled && Admin.IsElevated) TrySetPriority(value); Changed(); }
+                set { Profile.HighPriority = value; if (Profile.Enabled && Admin.IsElevated) TrySetPriority(value); Changed(); }
             }
-            public bool UltimatePower { get => P.UltimatePower; set { P.UltimatePower = value; Changed(); } }
-            public bool PurgeStandby { get => P.PurgeStandby; set { P.PurgeStandby = value; Changed(); } }
-            public bool CloseApps { get => P.CloseApps; set { P.CloseApps = value; Changed(); } }
-            public bool TimerBoost { get => P.TimerBoost; set { P.TimerBoost = value; Changed(); } }
+            public bool UltimatePower { get => Profile.UltimatePower; set { Profile.UltimatePower = value; Changed(); } }
+            public bool PurgeStandby { get => Profile.PurgeStandby; set { Profile.PurgeStandby = value; Changed(); } }
+            public bool CloseApps { get => Profile.CloseApps; set { Profile.CloseApps = value; Changed(); } }
+            public bool TimerBoost { get => Profile.TimerBoost; set { Profile.TimerBoost = value; Changed(); } }
 
             /// <summary>Letzte Nutzung als lesbarer Text.</summary>
             public string LastPlayedText
             {
                 get
                 {
-                    if (P.LastPlayed is not { } t) return "";
+                    if (Profile.LastPlayed is not { } t) return "";
                     // Counts calendar days, not elapsed hours. A game played at 23:59 yesterday
                     // shows "gestern" at 00:01 today.
                     int days = (DateTime.Now.Date - t.Date).Days;
@@ -214,17 +213,17 @@ namespace PcOptimizer.Pages
                 {
                     // A disabled profile shows only the exe name and when it was last played. The
                     // boost options are listed only when the profile is on.
-                    if (!P.Enabled) return LastPlayedText.Length > 0 ? P.Exe + "  ·  " + LastPlayedText : P.Exe;
-                    var parts = new List<string> { P.Exe };
+                    if (!Profile.Enabled) return LastPlayedText.Length > 0 ? Profile.Exe + "  ·  " + LastPlayedText : Profile.Exe;
+                    var parts = new List<string> { Profile.Exe };
                     // Options that cannot take effect on this PC are left out of the summary even
                     // when they are set: vibrance without support, and priority or RAM purge
                     // without admin rights.
-                    if (P.ChangeVibrance && Services.Vibrance.IsSupported) parts.Add(Loc.F("Sättigung {0} %", P.Vibrance));
-                    if (P.HighPriority && Admin.IsElevated) parts.Add(Loc.T("Priorität hoch"));
-                    if (P.UltimatePower) parts.Add(Loc.T("Ultimative Leistung"));
-                    if (P.PurgeStandby && Admin.IsElevated) parts.Add(Loc.T("RAM leeren"));
-                    if (P.TimerBoost) parts.Add(Loc.T("Timer 0,5 ms"));
-                    if (P.CloseApps) parts.Add(Loc.T("Apps schließen"));
+                    if (Profile.ChangeVibrance && Services.Vibrance.IsSupported) parts.Add(Loc.F("Sättigung {0} %", Profile.Vibrance));
+                    if (Profile.HighPriority && Admin.IsElevated) parts.Add(Loc.T("Priorität hoch"));
+                    if (Profile.UltimatePower) parts.Add(Loc.T("Ultimative Leistung"));
+                    if (Profile.PurgeStandby && Admin.IsElevated) parts.Add(Loc.T("RAM leeren"));
+                    if (Profile.TimerBoost) parts.Add(Loc.T("Timer 0,5 ms"));
+                    if (Profile.CloseApps) parts.Add(Loc.T("Apps schließen"));
                     return string.Join("  ·  ", parts);
                 }
             }
@@ -245,8 +244,8 @@ namespace PcOptimizer.Pages
             {
                 // Errors are shown as a toast instead of being thrown, because this runs inside
                 // property setters called by bindings.
-                try { GameWatcher.SetHighPriority(P, on); }
-                catch (Exception ex) { MainWindow.ShowToast(P.Name + ": " + Loc.T(ex.Message), ToastKind.Error); }
+                try { GameWatcher.SetHighPriority(Profile, on); }
+                catch (Exception ex) { MainWindow.ShowToast(Profile.Name + ": " + Loc.T(ex.Message), ToastKind.Error); }
             }
         }
 
@@ -282,97 +281,95 @@ namespace PcOptimizer.Pages
         readonly System.Windows.Threading.DispatcherTimer _vibDebounce = new() { Interval = TimeSpan.FromMilliseconds(45) };
         readonly System.Windows.Threading.DispatcherTimer _saveDebounce = new() { Interval = TimeSpan.FromMilliseconds(400) };
         bool _measuring;
-        bool _init;   // Slider von XAML darf nicht vorzeitig feuern
+        bool _initialized;   // Slider von XAML darf nicht vorzeitig feuern
 
         public GamesPage(GameWatcher watcher)
         {
+            InitializeComponent();
+            _watcher = watcher;
+            var s = AppSettings.Current;
+
+            // --- Desktop-Vibrance ---
+            if (Services.Vibrance.IsSupported)
             {
-                InitializeComponent();
-                _watcher = watcher;
-                var s = AppSettings.Current;
-
-                // --- Desktop-Vibrance ---
-                if (Services.Vibrance.IsSupported)
-                {
-                    ((TextBlock)VendorBadge.Child).Text = Services.Vibrance.Vendor;
-                    DesktopSlider.Minimum = Services.Vibrance.MinPercent;
-                    // 50 is used as the neutral value when the current saturation cannot be read.
-                    var cur = Services.Vibrance.GetPercent() ?? 50;
-                    DesktopSlider.Value = cur;
-                    VibranceNumber.Value = cur;
-                    UpdateVibranceVisuals(cur);
-                }
-                else
-                {
-                    DesktopSlider.IsEnabled = false;
-                    VendorBadge.Style = (Style)FindResource("BadgeNeutral");
-                    ((TextBlock)VendorBadge.Child).Text = Loc.T("nicht verfügbar");
-                    VibranceHint.Text = Loc.T(Services.Vibrance.Error ?? "Nicht verfügbar.");
-                    VibranceNumber.Value = 50;
-                }
-                _vibDebounce.Tick += (_, _) => { _vibDebounce.Stop(); ApplyDesktopVibrance(); };
-                _saveDebounce.Tick += (_, _) => { _saveDebounce.Stop(); AppSettings.Current.Save(); };
-
-                // --- Nyra Core ---
-                BackgroundToggle.IsChecked = s.RunInBackground;
-                AutostartToggle.IsChecked = Tray.IsAutostart();
-                NotifyToggle.IsChecked = s.BoostNotifications;
-
-                // --- laufende Prozesse (einmal holen) ---
-                var running = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                foreach (var p in Process.GetProcesses())
-                    using (p) running.Add(p.ProcessName);
-
-                // --- Spiel-Profile: aktiv  >  läuft  >  Name ---
-                var rows = s.Profiles.OrderByDescending(p => p.Enabled)
-                    .ThenByDescending(p => running.Contains(Path.GetFileNameWithoutExtension(p.Exe)))
-                    .ThenBy(p => p.Name);
-                foreach (var p in rows)
-                {
-                    var r = new ProfileRow(p);
-                    // Restarting the 400 ms timer gathers quick changes into one save after the
-                    // last change.
-                    r.SettingsChanged += () => { _saveDebounce.Stop(); _saveDebounce.Start(); UpdateCounter(); };
-                    _rows.Add(r);
-                }
-                UpdateCounter();
-                ApplyView();
-                // Art is loaded per row without waiting for it. Each row updates its own bindings
-                // when loading finishes.
-                foreach (var r in _rows) _ = r.LoadArtAsync();
-
-                // --- System-Tweaks (Akkordeon) ---
-                _ = System.Threading.Tasks.Task.Run(() =>
-                        BoostService.Known.Select(a => new BoostRow(a)).OrderByDescending(r => r.Installed).ToList())
-                    .ContinueWith(t => BoostList.ItemsSource = t.Result,
-                                  System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
-
-                // --- FPS-Messung: Spiel wählen, Ergebnisse ---
-                FpsGame.ItemsSource = _rows.Select(r => r.Name).ToList();
-                var first = _rows.FirstOrDefault(r => running.Contains(Path.GetFileNameWithoutExtension(r.P.Exe)));
-                // FpsGame lists names in _rows order, so an index in the combo box is also an
-                // index in _rows. A running game is selected first. Otherwise the first row is
-                // selected.
-                FpsGame.SelectedIndex = first != null ? _rows.IndexOf(first) : 0;
-
-                if (!Admin.IsElevated)
-                {
-                    FpsStart.IsEnabled = false;
-                    FpsStatus.Text = Loc.T("Die FPS-Messung braucht Admin-Rechte.");
-                }
-
-                // ActiveChanged may be raised on another thread. The status update is marshalled
-                // to the dispatcher.
-                _watcher.ActiveChanged += _ => Dispatcher.BeginInvoke(UpdateStatus);
-                _poll.Tick += (_, _) => PollRunning();
-                // Polling runs only while the page is loaded and stops when the page is unloaded.
-                Loaded += (_, _) => { _poll.Start(); PollRunning(); UpdateStatus(); };
-                Unloaded += (_, _) => _poll.Stop();
+                ((TextBlock)VendorBadge.Child).Text = Services.Vibrance.Vendor;
+                DesktopSlider.Minimum = Services.Vibrance.MinPercent;
+                // 50 is used as the neutral value when the current saturation cannot be read.
+                var cur = Services.Vibrance.GetPercent() ?? 50;
+                DesktopSlider.Value = cur;
+                VibranceNumber.Value = cur;
+                UpdateVibranceVisuals(cur);
             }
+            else
+            {
+                DesktopSlider.IsEnabled = false;
+                VendorBadge.Style = (Style)FindResource("BadgeNeutral");
+                ((TextBlock)VendorBadge.Child).Text = Loc.T("nicht verfügbar");
+                VibranceHint.Text = Loc.T(Services.Vibrance.Error ?? "Nicht verfügbar.");
+                VibranceNumber.Value = 50;
+            }
+            _vibDebounce.Tick += (_, _) => { _vibDebounce.Stop(); ApplyDesktopVibrance(); };
+            _saveDebounce.Tick += (_, _) => { _saveDebounce.Stop(); AppSettings.Current.Save(); };
+
+            // --- Nyra Core ---
+            BackgroundToggle.IsChecked = s.RunInBackground;
+            AutostartToggle.IsChecked = Tray.IsAutostart();
+            NotifyToggle.IsChecked = s.BoostNotifications;
+
+            // --- laufende Prozesse (einmal holen) ---
+            var running = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var p in Process.GetProcesses())
+                using (p) running.Add(p.ProcessName);
+
+            // --- Spiel-Profile: aktiv  >  läuft  >  Name ---
+            var rows = s.Profiles.OrderByDescending(p => p.Enabled)
+                .ThenByDescending(p => running.Contains(Path.GetFileNameWithoutExtension(p.Exe)))
+                .ThenBy(p => p.Name);
+            foreach (var p in rows)
+            {
+                var r = new ProfileRow(p);
+                // Restarting the 400 ms timer gathers quick changes into one save after the
+                // last change.
+                r.SettingsChanged += () => { _saveDebounce.Stop(); _saveDebounce.Start(); UpdateCounter(); };
+                _rows.Add(r);
+            }
+            UpdateCounter();
+            ApplyView();
+            // Art is loaded per row without waiting for it. Each row updates its own bindings
+            // when loading finishes.
+            foreach (var r in _rows) _ = r.LoadArtAsync();
+
+            // --- System-Tweaks (Akkordeon) ---
+            _ = System.Threading.Tasks.Task.Run(() =>
+                    BoostService.Known.Select(a => new BoostRow(a)).OrderByDescending(r => r.Installed).ToList())
+                .ContinueWith(t => BoostList.ItemsSource = t.Result,
+                              System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
+
+            // --- FPS-Messung: Spiel wählen, Ergebnisse ---
+            FpsGame.ItemsSource = _rows.Select(r => r.Name).ToList();
+            var first = _rows.FirstOrDefault(r => running.Contains(Path.GetFileNameWithoutExtension(r.Profile.Exe)));
+            // FpsGame lists names in _rows order, so an index in the combo box is also an
+            // index in _rows. A running game is selected first. Otherwise the first row is
+            // selected.
+            FpsGame.SelectedIndex = first != null ? _rows.IndexOf(first) : 0;
+
+            if (!Admin.IsElevated)
+            {
+                FpsStart.IsEnabled = false;
+                FpsStatus.Text = Loc.T("Die FPS-Messung braucht Admin-Rechte.");
+            }
+
+            // ActiveChanged may be raised on another thread. The status update is marshalled
+            // to the dispatcher.
+            _watcher.ActiveChanged += _ => Dispatcher.BeginInvoke(UpdateStatus);
+            _poll.Tick += (_, _) => PollRunning();
+            // Polling runs only while the page is loaded and stops when the page is unloaded.
+            Loaded += (_, _) => { _poll.Start(); PollRunning(); UpdateStatus(); };
+            Unloaded += (_, _) => _poll.Stop();
             // Set only after the constructor has run. XAML and the slider assignment above both
             // fire DesktopSlider_Changed, and that early firing must not write vibrance to the
             // display or the settings.
-            _init = true;
+            _initialized = true;
         }
 
         // ---------- Desktop-Sättigung ----------
@@ -382,7 +379,7 @@ namespace PcOptimizer.Pages
             // Ignores ValueChanged from InitializeComponent and from setting the start value in
             // the constructor. Without this check, the start value would be applied and saved
             // again before the page is shown.
-            if (!_init) return;
+            if (!_initialized) return;
             var v = (int)Math.Round(e.NewValue);
             VibranceNumber.AnimateTo(v);
             UpdateVibranceVisuals(v);
@@ -430,7 +427,7 @@ namespace PcOptimizer.Pages
             // Each stop is stretched away from its gray value by f = v/50. For the red stop
             // (255,77,77) gray is about 130. At v = 75, f = 1.5, R becomes 130+125·1.5, clamped to
             // 255, and G becomes 130−53·1.5 ≈ 50. At v = 0 every stop becomes its gray value.
-            var stops = new[] { P1, P2, P3, P4, P5 };
+            var stops = new[] { PreviewStop1, PreviewStop2, PreviewStop3, PreviewStop4, PreviewStop5 };
             for (int i = 0; i < stops.Length; i++)
             {
                 var c = PreviewBase[i];
@@ -451,7 +448,7 @@ namespace PcOptimizer.Pages
         void RenderFps()
         {
             if (FpsRow is not { } r) return;
-            AppSettings.Current.FpsResults.TryGetValue(r.P.Exe, out var results);
+            AppSettings.Current.FpsResults.TryGetValue(r.Profile.Exe, out var results);
             results ??= new List<FpsResult>();
 
             if (results.Count == 0)
@@ -500,7 +497,7 @@ namespace PcOptimizer.Pages
             // _measuring blocks a second measurement while one is still running, because the
             // button is re-enabled in finally.
             if (_measuring || FpsRow is not { } r) return;
-            var procs = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(r.P.Exe));
+            var procs = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(r.Profile.Exe));
             // The first process with a matching name is measured. 0 means no such process is
             // running.
             int pid = procs.FirstOrDefault()?.Id ?? 0;
@@ -527,12 +524,12 @@ namespace PcOptimizer.Pages
                 var progress = new Progress<double>(fps =>
                     FpsStatus.Text = Loc.F("Misst … {0:0} FPS (noch {1:0} s)",
                         fps, Math.Max(0, 30 - (DateTime.Now - started).TotalSeconds)));
-                var result = await Services.FpsMeter.MeasureAsync(pid, TimeSpan.FromSeconds(30), progress);
+                var result = await FpsMeter.MeasureAsync(pid, TimeSpan.FromSeconds(30), progress);
 
                 // Results are kept per exe name and each run is appended, so the list grows until
                 // it is reset.
-                if (!AppSettings.Current.FpsResults.TryGetValue(r.P.Exe, out var list))
-                    AppSettings.Current.FpsResults[r.P.Exe] = list = new List<FpsResult>();
+                if (!AppSettings.Current.FpsResults.TryGetValue(r.Profile.Exe, out var list))
+                    AppSettings.Current.FpsResults[r.Profile.Exe] = list = new List<FpsResult>();
                 list.Add(result);
                 AppSettings.Current.Save();
                 FpsStatus.Text = Loc.F("Fertig: Ø {0:0} FPS, 1 % Low {1:0} ({2:N0} Bilder in {3:0} s).",
@@ -558,7 +555,7 @@ namespace PcOptimizer.Pages
             if (FpsRow is not { } r) return;
             // Removes every stored measurement for this exe, so both "before" and "after" are
             // cleared.
-            AppSettings.Current.FpsResults.Remove(r.P.Exe);
+            AppSettings.Current.FpsResults.Remove(r.Profile.Exe);
             AppSettings.Current.Save();
             FpsStatus.Text = "";
             RenderFps();
@@ -574,16 +571,16 @@ namespace PcOptimizer.Pages
             bool changed = false, lastPlayedUpdated = false;
             foreach (var r in _rows)
             {
-                bool on = running.Contains(Path.GetFileNameWithoutExtension(r.P.Exe));
+                bool on = running.Contains(Path.GetFileNameWithoutExtension(r.Profile.Exe));
                 // The list is rebuilt only when a running state flips, not on every 2.5 s poll.
                 if (on != r.IsRunning) changed = true;   // Sortierung/Glow nachziehen
                 r.IsRunning = on;
-                r.IsBoosted = _watcher.Active == r.P;
+                r.IsBoosted = _watcher.Active == r.Profile;
                 if (on)
                 {
                     // „Zuletzt gespielt“ höchstens alle 5 Minuten auffrischen.
-                    if (r.P.LastPlayed is { } lp && DateTime.Now - lp <= TimeSpan.FromMinutes(5)) continue;
-                    r.P.LastPlayed = DateTime.Now;
+                    if (r.Profile.LastPlayed is { } lp && DateTime.Now - lp <= TimeSpan.FromMinutes(5)) continue;
+                    r.Profile.LastPlayed = DateTime.Now;
                     r.RefreshSummary();
                     lastPlayedUpdated = true;
                 }
@@ -603,15 +600,15 @@ namespace PcOptimizer.Pages
             IEnumerable<ProfileRow> view = _rows;
             if (_search.Length > 0) view = view.Where(r =>
                 r.Name.Contains(_search, StringComparison.CurrentCultureIgnoreCase) ||
-                r.P.Exe.Contains(_search, StringComparison.OrdinalIgnoreCase));
+                r.Profile.Exe.Contains(_search, StringComparison.OrdinalIgnoreCase));
 
             var cmp = StringComparer.CurrentCultureIgnoreCase;
             // Running games always come first, whatever sort the user picked.
             var ordered = view.OrderByDescending(r => r.IsRunning);   // läuft gerade → nach oben
             view = (SortName?.IsChecked == true) ? ordered.ThenBy(r => r.Name, cmp)
-                 : (SortRecent?.IsChecked == true) ? ordered.ThenByDescending(r => r.P.LastPlayed ?? DateTime.MinValue).ThenBy(r => r.Name, cmp)
+                 : (SortRecent?.IsChecked == true) ? ordered.ThenByDescending(r => r.Profile.LastPlayed ?? DateTime.MinValue).ThenBy(r => r.Name, cmp)
                                                    : ordered.ThenByDescending(r => r.Enabled)
-                                                            .ThenByDescending(r => r.P.LastPlayed ?? DateTime.MinValue)
+                                                            .ThenByDescending(r => r.Profile.LastPlayed ?? DateTime.MinValue)
                                                             .ThenBy(r => r.Name, cmp);
             // The view is built once into a list, so the count check below does not run the query
             // again.
@@ -726,7 +723,7 @@ namespace PcOptimizer.Pages
         {
             var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "Spiel (*.exe)|*.exe", Title = Loc.T("Spiel auswählen") };
             if (dlg.ShowDialog() != true) return;
-            var exe = System.IO.Path.GetFileName(dlg.FileName);
+            var exe = Path.GetFileName(dlg.FileName);
             // Profiles are unique by file name, ignoring case, no matter which folder the exe is
             // in.
             if (AppSettings.Current.Profiles.Any(p => p.Exe.Equals(exe, StringComparison.OrdinalIgnoreCase)))
@@ -736,14 +733,14 @@ namespace PcOptimizer.Pages
             string name;
             try
             {
-                var fvi = System.Diagnostics.FileVersionInfo.GetVersionInfo(dlg.FileName);
+                var fvi = FileVersionInfo.GetVersionInfo(dlg.FileName);
                 // Name comes from the product name first, then the file description, then the file
                 // name without extension.
                 name = !string.IsNullOrWhiteSpace(fvi.ProductName) ? fvi.ProductName.Trim()
                      : !string.IsNullOrWhiteSpace(fvi.FileDescription) ? fvi.FileDescription.Trim()
-                     : System.IO.Path.GetFileNameWithoutExtension(exe);
+                     : Path.GetFileNameWithoutExtension(exe);
             }
-            catch { name = System.IO.Path.GetFileNameWithoutExtension(exe); }
+            catch { name = Path.GetFileNameWithoutExtension(exe); }
 
             var p = new GameProfile { Name = name, Exe = exe, ExePath = dlg.FileName, IsCustom = true };
             AppSettings.Current.Profiles.Add(p);
@@ -766,7 +763,7 @@ namespace PcOptimizer.Pages
             // Turning the profile off through the row first resets the game's priority, before the
             // profile is removed.
             if (r.Enabled) r.Enabled = false;   // gibt das Spiel sauber frei
-            AppSettings.Current.Profiles.Remove(r.P);
+            AppSettings.Current.Profiles.Remove(r.Profile);
             var fpsKeep = FpsRow == r ? null : FpsRow;
             _rows.Remove(r);
             FpsGame.ItemsSource = _rows.Select(x => x.Name).ToList(); FpsGame.SelectedIndex = fpsKeep != null ? _rows.IndexOf(fpsKeep) : 0;
@@ -779,7 +776,7 @@ namespace PcOptimizer.Pages
         public void ScrollToProfiles()
         {
             // Goes through the row like a click, so SettingsChanged saves and updates the counter.
-            if (_rows.Count > 0 && !_rows[0].P.Enabled)
+            if (_rows.Count > 0 && !_rows[0].Profile.Enabled)
             { _rows[0].Vibrance = 75; _rows[0].Enabled = true; Fx.ResetStagger(); ApplyView(); }
             // A fixed offset that scrolls down to the profile section.
             Scroller.ScrollToVerticalOffset(700);
