@@ -404,8 +404,8 @@ namespace PcOptimizer.Pages
         public sealed class GameRow : Observable
         {
             private readonly long _largest;
-            private System.Windows.Media.ImageSource? _cover;
-            private PcOptimizer.Services.CoverService.IconArt? _icon;
+            private ImageSource? _cover;
+            private CoverService.IconArt? _icon;
 
             public GameRow(InstalledGame g, long largest)
             {
@@ -430,24 +430,24 @@ namespace PcOptimizer.Pages
             /// </summary>
             public bool HasShader => Game.ShaderBytes > 1L << 20;
             public string ShaderText => Loc.F("Shader-Cache {0} leeren", Format.Bytes(Game.ShaderBytes));
-            public System.Windows.Media.ImageSource? Cover => _cover;
+            public ImageSource? Cover => _cover;
 
             /// <summary>Das echte Spielsymbol, wenn es keine Titelgrafik gibt.</summary>
-            public System.Windows.Media.ImageSource? IconImage => _cover is null ? _icon?.Icon : null;
+            public ImageSource? IconImage => _cover is null ? _icon?.Icon : null;
 
             /// <summary>Anfangsbuchstabe auf Markenfarbe – wenn es weder Titelgrafik noch Symbol gibt.</summary>
             public bool ShowInitial => _cover is null && _icon is null;
             public string Initial => Game.Name.Length > 0 ? char.ToUpperInvariant(Game.Name[0]).ToString() : "?";
 
             /// <summary>Markenfarbe aus dem Spielsymbol, sonst eine feste Grundfarbe.</summary>
-            public System.Windows.Media.Brush TileBrush
+            public Brush TileBrush
             {
                 get
                 {
-                    var c = _icon?.Tint ?? System.Windows.Media.Color.FromRgb(92, 8, 87);
+                    var c = _icon?.Tint ?? Color.FromRgb(92, 8, 87);
                     // The gradient fades to half brightness at 45°. For example, the default (92,
                     // 8, 87) runs to (46, 4, 43).
-                    var b = new System.Windows.Media.LinearGradientBrush(c, System.Windows.Media.Color.FromRgb((byte)(c.R / 2), (byte)(c.G / 2), (byte)(c.B / 2)), 45);
+                    var b = new LinearGradientBrush(c, Color.FromRgb((byte)(c.R / 2), (byte)(c.G / 2), (byte)(c.B / 2)), 45);
                     // Freezing makes the brush read-only and lets it be shared across threads. A
                     // new brush is built on every read.
                     b.Freeze();
@@ -470,10 +470,10 @@ namespace PcOptimizer.Pages
 
             public async Task LoadArtAsync()
             {
-                var profile = new PcOptimizer.Core.GameProfile
+                var profile = new GameProfile
                 {
                     Name = Game.Name,
-                    Exe = System.IO.Path.GetFileName(Game.ExePath ?? ""),
+                    Exe = Path.GetFileName(Game.ExePath ?? ""),
                     ExePath = Game.ExePath,
                     SteamAppId = Game.SteamAppId > 0 ? Game.SteamAppId : 0,
                     IsCustom = Game.SteamAppId <= 0,
@@ -481,7 +481,7 @@ namespace PcOptimizer.Pages
 
                 // Spielsymbol sofort – sonst den Anfangsbuchstaben
                 if (Game.ExePath is not null)
-                    _icon = await Task.Run(() => PcOptimizer.Services.CoverService.GetIcon(profile));
+                    _icon = await Task.Run(() => CoverService.GetIcon(profile));
                 // These change notifications are raised even without an icon, so the initial
                 // letter becomes visible.
                 Raise(nameof(IconImage));
@@ -490,7 +490,7 @@ namespace PcOptimizer.Pages
 
                 // The cover is fetched after the icon. Once it is set, IconImage returns null and
                 // the initial is hidden, so all three notifications are raised again.
-                _cover = await PcOptimizer.Services.CoverService.GetCoverAsync(profile);
+                _cover = await CoverService.GetCoverAsync(profile);
                 Raise(nameof(Cover));
                 Raise(nameof(IconImage));
                 Raise(nameof(ShowInitial));

@@ -10,7 +10,7 @@ namespace PcOptimizer.Pages;
 /// <summary>Dashboard: Gesundheitsscore, Live-Gauges mit Sparklines, Prozessliste, Datenträger.</summary>
 public partial class DashboardPage : UserControl
 {
-    public sealed record DiskRow(string Title, string FreeText, double Used, string PercentText, System.Windows.Media.Brush BarBrush);
+    public sealed record DiskRow(string Title, string FreeText, double Used, string PercentText, Brush BarBrush);
 
     public sealed class ProcRow
     {
