@@ -24,15 +24,15 @@ public partial class App : System.Windows.Application
         Loc.Install();                                 // Sprache der Strings umbiegen
 
         // ---------- FPS-Messlauf (Dev-Tool) ----------
-        int lp = Array.IndexOf(e.Args, "--fpsprobe");
+        int fp = Array.IndexOf(e.Args, "--fpsprobe");
         // Each dev switch only triggers when its required arguments follow it; otherwise startup
         // falls through to the next check. The first matching switch wins and returns.
-        if (lp >= 0 && lp + 2 < e.Args.Length)
+        if (fp >= 0 && fp + 2 < e.Args.Length)
         {
             string result;
             try
             {
-                var ps = Process.GetProcessesByName(e.Args[lp + 1]);
+                var ps = Process.GetProcessesByName(e.Args[fp + 1]);
                 // A pid of 0 marks "no process found". Only the first matching process is
                 // measured, and every Process handle is disposed.
                 int pid = ps.FirstOrDefault()?.Id ?? 0;
@@ -47,7 +47,7 @@ public partial class App : System.Windows.Application
             catch (Exception ex) { result = "FEHLER: " + ex.Message; }
             // The result file is written even on failure, so a caller always gets an answer,
             // either "OK" or "FEHLER".
-            File.WriteAllText(e.Args[lp + 2], result);
+            File.WriteAllText(e.Args[fp + 2], result);
             Shutdown();
             return;
         }
@@ -94,7 +94,7 @@ public partial class App : System.Windows.Application
         if (nv >= 0 && nv + 1 < e.Args.Length)
         {
             var sb = new StringBuilder();
-            void mt(string s) => sb.AppendLine(s);
+            void AddLine(string s) => sb.AppendLine(s);
             try
             {
                 // Anzeigenamen aus der Treiberspalte — die ID sagt nichts über die Bedeutung
@@ -102,31 +102,31 @@ public partial class App : System.Windows.Application
                                                   0x00CE2691, 0x00AC8497, 0x0005F543,
                                                   0x10835000, 0x10835001, 0x10835005, 0x20C1221E })
                 {
-                    string kind;
+                    string values;
                     try { var all = NvidiaProfiles.AvailableValues(sid, out uint def);
-                          kind = $"def=0x{def:X8} [{string.Join(", ", all.Select(x => "0x" + x.ToString("X8")))}]"; }
-                    catch (Exception ex) { kind = "ERR " + ex.Message; }
-                    mt($"0x{sid:X8} „{NvidiaSettings.NameOf(sid)}“ {kind}");
+                          values = $"def=0x{def:X8} [{string.Join(", ", all.Select(x => "0x" + x.ToString("X8")))}]"; }
+                    catch (Exception ex) { values = "ERR " + ex.Message; }
+                    AddLine($"0x{sid:X8} „{NvidiaSettings.NameOf(sid)}“ {values}");
                     try { var g = NvidiaProfiles.GetGlobal(sid);
-                          mt($"     global: {g.Value?.ToString("X8") ?? "-"} ({g.Location})"); }
-                    catch (Exception ex) { mt("     global ERR " + ex.Message); }
+                          AddLine($"     global: {g.Value?.ToString("X8") ?? "-"} ({g.Location})"); }
+                    catch (Exception ex) { AddLine("     global ERR " + ex.Message); }
                 }
                 foreach (string exe in new[] { "cs2.exe", "RainbowSix.exe", "VALORANT-Win64-Shipping.exe",
                                                 "r5apex_dx12.exe", "nyra-gibtsnicht.exe" })
                 {
                     try
                     {
-                        mt(exe + ": Profil „" + (NvidiaProfiles.ProfileNameFor(exe) ?? "(keins)") + "“");
+                        AddLine(exe + ": Profil „" + (NvidiaProfiles.ProfileNameFor(exe) ?? "(keins)") + "“");
                         foreach (uint sid in new uint[] { 0x10835002, 0x00A879CF, 0x007BA09E, 0x1057EB71 })
                         {
                             var v = NvidiaProfiles.GetForExe(exe, sid);
-                            mt($"     0x{sid:X8} = {v.Value?.ToString("X8") ?? "-"} ({v.Location}, vordefiniert {v.IsPredefined})");
+                            AddLine($"     0x{sid:X8} = {v.Value?.ToString("X8") ?? "-"} ({v.Location}, vordefiniert {v.IsPredefined})");
                         }
                     }
-                    catch (Exception ex) { mt(exe + ": ERR " + ex.Message); }
+                    catch (Exception ex) { AddLine(exe + ": ERR " + ex.Message); }
                 }
             }
-            catch (Exception ex) { mt("FEHLER " + ex); }
+            catch (Exception ex) { AddLine("FEHLER " + ex); }
             File.WriteAllText(e.Args[nv + 1], sb.ToString());
             Shutdown();
             return;
@@ -136,7 +136,7 @@ public partial class App : System.Windows.Application
         int sf = Array.IndexOf(e.Args, "--selftest");
         if (sf >= 0 && sf + 1 < e.Args.Length)
         {
-            PcOptimizer.Core.SelfTest.Run(e.Args[sf + 1]);
+            SelfTest.Run(e.Args[sf + 1]);
             Shutdown();
             return;
         }
@@ -156,23 +156,23 @@ public partial class App : System.Windows.Application
             w.ShowInTaskbar = false;
             w.Show();
             var sb = new StringBuilder();
-            async System.Threading.Tasks.Task tw(string label)
+            async Task Sample(string label)
             {
                 // Each sample waits 1.5 s, so paused values should stay the same and resumed
                 // values should move between samples.
-                await System.Threading.Tasks.Task.Delay(1500);
+                await Task.Delay(1500);
                 var (x, y, rot) = w.AmbientSample();
                 sb.AppendLine($"{label,-28} x={x,8:0.00} y={y,8:0.00} rot={rot,7:0.00}");
             }
-            await tw("laufend 1");
-            await tw("laufend 2");
-            await tw("laufend 3");
+            await Sample("laufend 1");
+            await Sample("laufend 2");
+            await Sample("laufend 3");
             w.SetAmbient(false);
-            await tw("angehalten 1");
-            await tw("angehalten 2");
+            await Sample("angehalten 1");
+            await Sample("angehalten 2");
             w.SetAmbient(true);
-            await tw("fortgesetzt 1");
-            await tw("fortgesetzt 2");
+            await Sample("fortgesetzt 1");
+            await Sample("fortgesetzt 2");
             File.WriteAllText(e.Args[ap + 1], sb.ToString());
             Shutdown();
             return;
@@ -301,7 +301,7 @@ public partial class App : System.Windows.Application
 
         // Beenden-Signal von außen (Update-Installer, Neustart)
         ThreadPool.RegisterWaitForSingleObject(
-            new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\Nyra.Quit"),
+            new EventWaitHandle(false, EventResetMode.AutoReset, Installer.QuitEventName),
             (_, _) => Dispatcher.BeginInvoke(() => { (MainWindow as MainWindow)?.ExitApp(); }), null, -1, true);
 
         // Mit --tray direkt in den Tray, sonst Intro abspielen, sobald das Fenster geladen ist.
@@ -349,13 +349,13 @@ public partial class App : System.Windows.Application
     }
 
     // Diagnose-Log (nur Debug) an derselben Stelle wie error.log, für Live-Tests.
-    [System.Diagnostics.Conditional("DEBUG")]
+    [Conditional("DEBUG")]
     public static void Trace(string msg)
     {
         try
         {
-            System.IO.Directory.CreateDirectory(BackupStore.Folder);
-            System.IO.File.AppendAllText(System.IO.Path.Combine(BackupStore.Folder, "trace.log"),
+            Directory.CreateDirectory(BackupStore.Folder);
+            File.AppendAllText(Path.Combine(BackupStore.Folder, "trace.log"),
                 $"[{DateTime.Now:HH:mm:ss.fff}] {msg}\n");
         }
         catch { }

@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using System.Windows.Interop;
 using System.Windows.Media.Animation;
 using PcOptimizer.Core;
-using Loc = PcOptimizer.Core.Loc;
 
 namespace PcOptimizer;
 
@@ -133,9 +132,9 @@ public partial class SetupWindow : Window
 		w.Close();
 	}
 
-	void Close_Click(object s, RoutedEventArgs e) { if (!_busy) Close(); }
+	void Close_Click(object sender, RoutedEventArgs e) { if (!_busy) Close(); }
 
-	async void Main_Click(object s, RoutedEventArgs e)
+	async void Main_Click(object sender, RoutedEventArgs e)
 	{
 		if (_busy) return;
 

@@ -94,21 +94,21 @@ static class SelfTest
         // 2) Aufräumen: nur echte Dateien im Ziel, Links nie durchlaufen
         try
         {
-            var dir2 = Path.Combine(dir, "clean");
+            var cleanDir = Path.Combine(dir, "clean");
             var outside = Path.Combine(dir, "outside");
             // Leftovers from an earlier run are removed first, so the counts below start from
             // exactly two files.
-            if (Directory.Exists(dir2)) Directory.Delete(dir2, true);
-            Directory.CreateDirectory(Path.Combine(dir2, "sub", "deep"));
+            if (Directory.Exists(cleanDir)) Directory.Delete(cleanDir, true);
+            Directory.CreateDirectory(Path.Combine(cleanDir, "sub", "deep"));
             Directory.CreateDirectory(outside);
             // The sizes are chosen so the expected totals are exact: 1000 + 500 = 1500 bytes
             // across two files.
-            File.WriteAllText(Path.Combine(dir2, "a.tmp"), new string('x', 1000));
-            File.WriteAllText(Path.Combine(dir2, "sub", "deep", "b.tmp"), new string('x', 500));
+            File.WriteAllText(Path.Combine(cleanDir, "a.tmp"), new string('x', 1000));
+            File.WriteAllText(Path.Combine(cleanDir, "sub", "deep", "b.tmp"), new string('x', 500));
             var keep = Path.Combine(outside, "WICHTIG.txt");
             File.WriteAllText(keep, "darf nie gelöscht werden");
 
-            var link = Path.Combine(dir2, "link");
+            var link = Path.Combine(cleanDir, "link");
             // The junction in the clean target points to "outside". Scan and Clean must not follow
             // it, so the file behind it counts nowhere and stays.
             var mk = Admin.Run("cmd.exe", $"/c mklink /J \"{link}\" \"{outside}\"");
@@ -119,7 +119,7 @@ static class SelfTest
                 Id = "t",
                 Name = "t",
                 Description = "t",
-                Targets = [new CleanTarget(dir2, "*")],
+                Targets = [new CleanTarget(cleanDir, "*")],
             };
 
             var s = CleanupService.Scan(cat);
@@ -130,24 +130,24 @@ static class SelfTest
             var r = CleanupService.Clean(cat);
             Check($"2 Dateien gelöscht – war {r.Deleted}", r.Deleted == 2);
             Check("Datei hinter der Junction existiert noch", File.Exists(keep));
-            Check("Zielordner selbst bleibt", Directory.Exists(dir2));
+            Check("Zielordner selbst bleibt", Directory.Exists(cleanDir));
             // Empty subfolders are removed once their files are gone, but the target folder itself
             // stays.
-            Check("leere Unterordner entfernt", !Directory.Exists(Path.Combine(dir2, "sub")));
+            Check("leere Unterordner entfernt", !Directory.Exists(Path.Combine(cleanDir, "sub")));
 
             // Mindestalter
-            var fresh = Path.Combine(dir2, "jung.tmp");
+            var fresh = Path.Combine(cleanDir, "jung.tmp");
             File.WriteAllText(fresh, "x");
             // The file was just written, so with MinAgeHours 24 it must stay. Only files older
             // than 24 hours qualify.
-            CleanupService.Clean(new CleanCategory { Id = "t2", Name = "t2", Description = "t", Targets = [new CleanTarget(dir2, "*", MinAgeHours: 24)] });
+            CleanupService.Clean(new CleanCategory { Id = "t2", Name = "t2", Description = "t", Targets = [new CleanTarget(cleanDir, "*", MinAgeHours: 24)] });
             Check("Datei jünger als 24 h bleibt liegen", File.Exists(fresh));
 
-            // The junction is removed on its own before the recursive delete of dir2.
+            // The junction is removed on its own before the recursive delete of cleanDir.
             // Directory.Delete without recursion takes away only the link, not the "outside"
             // folder it points to.
             if (Directory.Exists(link)) Directory.Delete(link);
-            Directory.Delete(dir2, true);
+            Directory.Delete(cleanDir, true);
             Directory.Delete(outside, true);
         }
         catch (Exception ex)
@@ -194,7 +194,7 @@ static class SelfTest
                 Check("Icon aus Verknüpfung " + Path.GetFileName(lnk), lnk == null || IconService.FromFile(lnk, 48) != null);
 
                 var found = BoostService.Known.Select(a => (a.Name, Exe: IconService.FindExe(a.Exe))).Where(x => x.Exe != null).ToList();
-                Check($"Booster-Apps gefunden: " + string.Join(", ", found.Select(f => f.Name)), true);
+                Check("Booster-Apps gefunden: " + string.Join(", ", found.Select(f => f.Name)), true);
             }
         }
         catch (Exception ex)
@@ -368,7 +368,7 @@ static class SelfTest
             if (NvidiaSettings.IsSupported && Admin.IsElevated)
             {
                 var got = NvidiaProfiles.TestRoundtrip();
-                Check("NVIDIA-Spielprofil anlegen/schreiben/lesen: " + got, got == $"Nyra - SelfTest|77|Current|True");
+                Check("NVIDIA-Spielprofil anlegen/schreiben/lesen: " + got, got == "Nyra - SelfTest|77|Current|True");
                 Check("NVIDIA-Wegwerf-Profil wieder gelöscht", NvidiaProfiles.TestProfileGone());
                 Check("NVIDIA-Profil für cs2.exe: " + (NvidiaProfiles.ProfileNameFor("cs2.exe") ?? "keins"), true);
 
@@ -504,20 +504,20 @@ static class SelfTest
                 k.SetValue("Test", 1, RegistryValueKind.DWord);
             }
 
-            var tipp = UninstallService.ScanLeftovers(new InstalledApp
+            var leftovers = UninstallService.ScanLeftovers(new InstalledApp
             {
                 Name = "NyraSelfTestApp",
                 Hive = RegistryHive.CurrentUser,
                 KeyPath = @"Software\Nyra-NotExisting\Uninstall\X",
                 UninstallString = "x",
             });
-            bool dirFound = tipp.Any(l => l.Kind == LeftoverKind.Folder && l.Path.Equals(fakeDir, StringComparison.OrdinalIgnoreCase) && l.Strong);
-            bool regFound = tipp.Any(l => l.Kind == LeftoverKind.Registry && l.Path.Equals(@"HKCU\Software\NyraSelfTestApp", StringComparison.OrdinalIgnoreCase) && l.Strong);
-            Check($"Reste gefunden: Ordner {dirFound}, Registry {regFound} (insgesamt {tipp.Count})", dirFound && regFound);
+            bool dirFound = leftovers.Any(l => l.Kind == LeftoverKind.Folder && l.Path.Equals(fakeDir, StringComparison.OrdinalIgnoreCase) && l.Strong);
+            bool regFound = leftovers.Any(l => l.Kind == LeftoverKind.Registry && l.Path.Equals(@"HKCU\Software\NyraSelfTestApp", StringComparison.OrdinalIgnoreCase) && l.Strong);
+            Check($"Reste gefunden: Ordner {dirFound}, Registry {regFound} (insgesamt {leftovers.Count})", dirFound && regFound);
 
             // Only strong hits are removed. At least the folder and the registry key are expected,
             // hence >= 2.
-            var r = UninstallService.Remove(tipp.Where(l => l.Strong), "NyraSelfTestApp");
+            var r = UninstallService.Remove(leftovers.Where(l => l.Strong), "NyraSelfTestApp");
             Check($"Entfernt: {r.Removed}, fehlgeschlagen: {r.Failed}", r.Failed == 0 && r.Removed >= 2);
             Check("Ordner weg (im Papierkorb)", !Directory.Exists(fakeDir));
             Check("Registry-Schlüssel weg", Reg.Get(RegistryHive.CurrentUser, @"Software\NyraSelfTestApp", "Test") == null);
